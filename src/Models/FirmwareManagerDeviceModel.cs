@@ -1,0 +1,79 @@
+using Ixdalin.AMCIPConfig.Contracts.Common;
+using System;
+
+namespace Ixdalin.AMCIPConfig.Core.Models
+{
+    /// <summary>
+    /// Owns NewFirmware: disposing the model disposes the firmware stream, so a Firmware assigned
+    /// here must not be shared elsewhere.
+    /// </summary>
+    public sealed class FirmwareManagerDeviceModel : BindableBase, IDisposable
+    {
+        private Firmware _newFirmware;
+        private string _name;
+        private string _id;
+        private string _application;
+        private string _bootloader;
+        private int _progress;
+        private string _upgradeState;
+        private string _hint;
+
+        public string Id
+        {
+            get => _id;
+            set => SetProperty(ref _id, value);
+        }
+
+        public string Name
+        {
+            get => _name;
+            set => SetProperty(ref _name, value);
+        }
+
+        public string CurrentBootloader
+        {
+            get => _bootloader;
+            set => SetProperty(ref _bootloader, value);
+        }
+
+        public string CurrentApplication
+        {
+            get => _application;
+            set => SetProperty(ref _application, value);
+        }
+
+        public Firmware NewFirmware
+        {
+            get => _newFirmware;
+            set => SetProperty(ref _newFirmware, value);
+        }
+
+        public string UpgradeStage
+        {
+            get => _upgradeState;
+            set => SetProperty(ref _upgradeState, value);
+        }
+
+        public int Progress
+        {
+            get => _progress;
+            set => SetProperty(ref _progress, value);
+        }
+
+        public string HintMsg
+        {
+            get => _hint;
+            set => SetProperty(ref _hint, value);
+        }
+
+
+        public void Dispose()
+        {
+            // A firmware replaced through the setter is not disposed here; only the current one
+            // is.
+            NewFirmware?.Dispose();
+        }
+
+        public override string ToString() => $"AMC (Hostname: {Name}, Serial No: {Id})";
+    }
+}

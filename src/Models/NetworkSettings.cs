@@ -1,0 +1,106 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.Net;
+
+namespace Ixdalin.AMCIPConfig.Core.Models
+{
+    public sealed class NetworkSettings : IEquatable<NetworkSettings>
+    {
+        public NetworkSettings(
+            [MaxLength(14)] string hostname,
+            [Range(1, 65535)] int port,
+            bool useDHCP = true, IPAddress staticAddress = null,
+            bool useGateway = false, IPAddress subnetMask = null, IPAddress gatewayAddress = null
+            )
+        {
+            // Hostname rules: non-empty and at most 14 characters; the attributes on the
+            // parameters are not enforced at runtime, only these checks are.
+            if (string.IsNullOrEmpty(hostname))
+                throw new ArgumentNullException(nameof(hostname));
+            // Port 0 passes this check although the Range attribute starts at 1.
+            if (port < 0 || port > 65535)
+                throw new ArgumentOutOfRangeException(nameof(port));
+            if (hostname.Length > 14)
+                throw new ArgumentException("Name exceeds max. length of 14 chars", nameof(hostname));
+
+            Hostname = hostname;
+
+            UseDHCP = useDHCP;
+            StaticAddress = staticAddress;
+            Port = port;
+            UseGateway = useGateway;
+            SubnetMask = subnetMask;
+            GatewayAddress = gatewayAddress;
+        }
+
+        public string Hostname { get; }
+
+        public bool UseDHCP { get; }
+
+        public IPAddress StaticAddress { get; }
+
+        public int Port { get; }
+
+        public bool UseGateway { get; }
+
+        public IPAddress SubnetMask { get; }
+
+        public IPAddress GatewayAddress { get; }
+
+        /// <summary>
+        /// Hashes the hostname case-sensitively, while Equals compares it case-insensitively, so
+        /// equal instances can hash differently when case differs.
+        /// </summary>
+        public override int GetHashCode() => HashCode.Combine(Hostname);
+
+        public override string ToString() => Hostname;
+
+        public override bool Equals(object obj)
+        {
+            if (obj == null) return false;
+
+            if (ReferenceEquals(this, obj))
+                return true;
+
+            return Equals(obj as NetworkSettings);
+        }
+
+        public bool Equals(NetworkSettings other)
+        {
+            if (other == null)
+                return false;
+
+            if (ReferenceEquals(this, other))
+                return true;
+
+            // Hostname case insensitive
+            if (!string.Equals(Hostname, other.Hostname, StringComparison.InvariantCultureIgnoreCase))
+                return false;
+
+            if (!Equals(UseDHCP, other.UseDHCP))
+                return false;
+
+            // The static address only counts when DHCP is off, so two DHCP settings with different
+            // stale static addresses are equal.
+            if (!UseDHCP && !Equals(StaticAddress, other.StaticAddress))
+                return false;
+
+            if (!Equals(Port, other.Port))
+                return false;
+
+            if (!Equals(UseGateway, other.UseGateway))
+                return false;
+
+            // Mask and gateway only count when the gateway is enabled.
+            if (UseGateway)
+            {
+                if (!Equals(SubnetMask, other.SubnetMask))
+                    return false;
+                if (!Equals(GatewayAddress, other.GatewayAddress))
+                    return false;
+            }
+
+            return true;
+        }
+    }
+}

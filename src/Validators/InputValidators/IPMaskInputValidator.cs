@@ -1,0 +1,72 @@
+using System;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using Ixdalin.AMCIPConfig.Core.Extensions;
+using Ixdalin.AMCIPConfig.Core.Properties;
+
+namespace Ixdalin.AMCIPConfig.Core.Validators.InputValidators
+{
+    /// <summary>
+    /// Input validator for ip masks
+    /// </summary>
+    internal sealed class IPMaskInputValidator : IInputValidator
+    {
+        #region Implementation of IInputValidator
+
+        /// <inheritdoc/>
+        public Task<ValidationResult> IsValidAsync(ValidationContext context, object subject, CancellationToken cancellationToken)
+        {
+            if (context == null)
+                throw new ArgumentNullException(nameof(context));
+
+            // Null and non-string subjects are handled before parsing, so ValidateMask only ever
+            // sees a non-null string.
+            ValidationResult isValid;
+            switch (subject)
+            {
+                case null:
+                    // A null mask reports the port empty-string message, not the mask one used for
+                    // an empty string below.
+                    isValid = ValidationResult.Error(Resources.Validation_ErrorMsg_Port_EmptyString);
+                    break;
+
+                case string mask:
+                    isValid = ValidateMask(mask);
+                    break;
+                default:
+                    throw new NotSupportedException("This policy just supports int and string values!");
+            }
+
+            return Task.FromResult(isValid);
+        }
+
+        /// <inheritdoc/>
+        public bool Supports(SubjectType subjectType) => subjectType == SubjectType.IPNetworkMask;
+
+        #endregion
+
+        /// <summary>
+        /// Checks run from cheapest to strictest: empty, then parseable as an address, then a
+        /// contiguous CIDR mask. Each step returns the first error it finds.
+        /// </summary>
+        private static ValidationResult ValidateMask(string mask)
+        {
+            if (mask.Length == 0)
+            {
+                return ValidationResult.Error(Resources.Validation_ErrorMsg_Mask_EmptyString);
+            }
+
+            if(!IPAddress.TryParse(mask, out var ipMask))
+            {
+                return ValidationResult.Error(Resources.Validation_ErrorMsg_NetMask_Bad);
+            }
+
+            if (!ipMask.IsValidCidrMask())
+            {
+                return ValidationResult.Error(Resources.Validation_ErrorMsg_NetMask_Suspicious);
+            }
+            return ValidationResult.OK;
+        }
+    }
+}
