@@ -1,4 +1,3 @@
-using Ixdalin.AMCIPConfig.Core.Net;
 using Newtonsoft.Json;
 using System;
 using System.Net;

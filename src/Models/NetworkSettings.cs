@@ -48,10 +48,9 @@ namespace Ixdalin.AMCIPConfig.Core.Models
         public IPAddress GatewayAddress { get; }
 
         /// <summary>
-        /// Hashes the hostname case-sensitively, while Equals compares it case-insensitively, so
-        /// equal instances can hash differently when case differs.
+        /// Hashes the hostname ignoring case, as Equals compares it, so equal instances hash alike.
         /// </summary>
-        public override int GetHashCode() => HashCode.Combine(Hostname);
+        public override int GetHashCode() => Hostname == null ? 0 : StringComparer.InvariantCultureIgnoreCase.GetHashCode(Hostname);
 
         public override string ToString() => Hostname;
 

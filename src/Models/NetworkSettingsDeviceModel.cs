@@ -140,6 +140,11 @@ namespace Ixdalin.AMCIPConfig.Core.Models
 
         private async Task<string> ValidateSubnetMaskAsync(NetworkSettingsDeviceModel networkSettings)
         {
+            // The static address and the gateway are checked against the mask, so they are
+            // revalidated whenever the mask changes.
+            RaisePropertyChanged(nameof(StaticAddress));
+            RaisePropertyChanged(nameof(GatewayAddress));
+
             if (!networkSettings.UseGateway)
                 return null;
 

@@ -188,11 +188,12 @@ namespace Ixdalin.AMCIPConfig.Core.Repositories
             using (await _asyncLock.LockAsync().ConfigureAwait(false))
             {
                 // Devices bound to IPAddress.Any are left out because they cannot be matched by
-                // endpoint. ToDictionary throws if two remaining devices share an endpoint.
+                // endpoint. Where devices share an endpoint, the first one is kept.
                 var mapDevices = _repository
                     .Select(x => x.Value)
                     .Where(x => !Equals(x.EndPoint.Address, IPAddress.Any))
-                    .ToDictionary(x => x.EndPoint, y => y);
+                    .GroupBy(x => x.EndPoint)
+                    .ToDictionary(x => x.Key, y => y.First());
 
                 foreach (var refEnd in ipEndPoints)
                 {

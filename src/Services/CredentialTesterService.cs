@@ -31,19 +31,19 @@ namespace Ixdalin.AMCIPConfig.Core.Services
                 _credential = credential ?? throw new ArgumentNullException(nameof(credential));
             }
 
-            public Task<(byte[] custKey, byte[] oldCustKey)> GetCustomKeyAsync(EndPoint endpoint,
+            public Task<(byte[] customKey, byte[] customInitialVector)> GetCustomKeyAsync(EndPoint endpoint,
                 CancellationToken cancellationToken)
             {
                 // For a custom key, no previous key is offered, so the test cannot succeed by
                 // falling back to an older one.
                 if (_credential.CredentialType == CredentialType.CustomKey)
                 {
-                    return Task.FromResult((custKey: MasterKey.Derive(_credential.UserCredential), oldCustKey: default(byte[])));
+                    return Task.FromResult((customKey: MasterKey.Derive(_credential.UserCredential), customInitialVector: default(byte[])));
                 }
 
-                return Task.FromResult((custKey: default(byte[]), oldCustKey: default(byte[])));
+                return Task.FromResult((customKey: default(byte[]), customInitialVector: default(byte[])));
             }
-            public Task<(byte[] key, bool legacyDevice)> GetProvisionKeyAsync(EndPoint endPoint, CancellationToken cancellationToken)
+            public Task<(byte[] provisionKey, bool useDisplayKey)> GetProvisionKeyAsync(EndPoint endPoint, CancellationToken cancellationToken)
             {
                 switch (_credential.CredentialType)
                 {
@@ -54,13 +54,13 @@ namespace Ixdalin.AMCIPConfig.Core.Services
                         // credential as invalid instead of erroring.
                         if (!res.Result)
                             throw new InvalidOperationException("Display key derivation failed.");
-                        return Task.FromResult((key: res.Key, legacyDevice: false));
+                        return Task.FromResult((provisionKey: res.Key, useDisplayKey: false));
 
                 }
 
                 // Every type except DisplayKey gives no provisioning key and marks the device as
                 // legacy.
-                return Task.FromResult((key: default(byte[]), legacyDevice: true));
+                return Task.FromResult((provisionKey: default(byte[]), useDisplayKey: true));
             }
         }
         #endregion
@@ -89,11 +89,11 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             if (credential == null)
                 throw new ArgumentNullException(nameof(credential));
 
-            // Unknown and FixedKey are refused before any network work. The argument checks throw
+            // LegacyKey and FixedKey are refused before any network work. The argument checks throw
             // at once because this method is not async.
             switch (credential.CredentialType)
             {
-                case CredentialType.Unknown:
+                case CredentialType.LegacyKey:
                 case CredentialType.FixedKey:
                     throw new ArgumentException("The given credential type is not supported", nameof(credential));
             }

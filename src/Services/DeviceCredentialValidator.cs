@@ -33,7 +33,7 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             if (!device.IsDTLS)
             {
                 // Devices which use legacy encryption should get a password or no cred, but nothing else
-                if (device.RequiresCustomKey && credential.CredentialType != CredentialType.Unknown)
+                if (device.RequiresCustomKey && credential.CredentialType != CredentialType.LegacyKey)
                 {
                     _logger.LogWarning("Removing wrong key assigned to password protected legacy device with id: {0}", device.Id);
                     return false;

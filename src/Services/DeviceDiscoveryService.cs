@@ -89,11 +89,11 @@ namespace Ixdalin.AMCIPConfig.Core.Services
                 await _deviceRepository.RemoveAllAsync().ConfigureAwait(false);
             }
 
-            // The drain timer starts after 100 ms and runs every 250 ms. Disposing it when
-            // discovery returns stops further draining, so devices queued in the last interval may
-            // not be mapped.
+            // The drain timer starts after 100 ms and runs every 250 ms. The queue is drained once
+            // more when discovery returns, so devices queued in the last interval are mapped too.
             using var timer = new Timer(ProcessQueue, null, 100, 250);
             await DiscoveryThreadAsync(endpoint, timeout, linkedCTS.Token).ConfigureAwait(false);
+            ProcessQueue(null);
         }
 
         private async Task DiscoveryThreadAsync(
@@ -107,10 +107,9 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             _queue.Clear();
 
             var sw = Stopwatch.StartNew();
-            // Percent is elapsed over timeout, e.g. 2.5 s of a 5 s timeout gives 50. Stopwatch and
-            // TimeSpan ticks have different units unless Stopwatch.Frequency is 10,000,000, and
-            // there is no clamp at 100.
-            void ProgressCallback() => SendNotification(CalcPercent(sw.ElapsedTicks, timeout.Ticks));
+            // Percent is elapsed over timeout, e.g. 2.5 s of a 5 s timeout gives 50; both are in
+            // TimeSpan ticks, and DiscoveryProgressMessage clamps the value at 100.
+            void ProgressCallback() => SendNotification(CalcPercent(sw.Elapsed.Ticks, timeout.Ticks));
 
             using (new Timer(m => ProgressCallback(), null, 0, 250))
             {

@@ -11,6 +11,7 @@ using Ixdalin.Net.Amc.Communications;
 using Ixdalin.Net.Amc.Communications.NetworkConfiguration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using NetworkSettings = Ixdalin.AMCIPConfig.Core.Models.NetworkSettings;
 
 namespace Ixdalin.AMCIPConfig.Core.Services
 {

@@ -8,6 +8,7 @@ using Ixdalin.Net.Amc.Communications;
 using Ixdalin.Net.Amc.Communications.FirmwareManagement;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using Firmware = Ixdalin.Net.Amc.Communications.FirmwareManagement.Firmware;
 
 namespace Ixdalin.AMCIPConfig.Core.Services
 {

@@ -103,13 +103,7 @@ namespace Ixdalin.AMCIPConfig.Core.Services
         {
             if ((device.Capabilities & DeviceCapabilities.DTLS) != 0)
             {
-                KeyResult result = MasterKey.Derive(newCredential.UserCredential);
-                if (result.Result)
-                    return result.Key;
-
-                // Derivation failure throws out of the try block in EnrollCustomKeyAsync, where it
-                // is logged and not rethrown.
-                throw new InvalidOperationException("Master key derivation failed.");
+                return MasterKey.Derive(newCredential.UserCredential);
             }
             else
             {

@@ -12,6 +12,7 @@ namespace Ixdalin.AMCIPConfig.Core.Services
     using System.Threading;
     using System.Threading.Tasks;
     using Firmware = Ixdalin.AMCIPConfig.Core.Models.Firmware;
+    using FirmwareVersion = Ixdalin.AMCIPConfig.Core.Models.FirmwareVersion;
 
     /// <summary>
     /// FirmwareService Class.

@@ -14,7 +14,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         public AboutBoxViewModel(ICloseCommand closeCommand)
         {
             CloseCommand = closeCommand ?? throw new ArgumentNullException(nameof(closeCommand));
-            VersionText = Properties.Resources.AboutBox_ProgramVersion + " " + ThisAssembly.AssemblyFileVersion;
+            VersionText = string.Format(Properties.Resources.AboutBox_ProgramVersion, ThisAssembly.AssemblyFileVersion);
         }
 
         #endregion Construction

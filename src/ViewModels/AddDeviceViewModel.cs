@@ -119,7 +119,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             var errors = new List<string>();
 
             // Empty validation context
-            var validationContext = new IPAddressValidationContext(null, null);
+            var validationContext = new IPAddressValidationContext((string)null, null);
 
             string value = Address;
 
@@ -138,7 +138,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             var errors = new List<string>();
 
             // Empty validation context
-            var validationContext = new IPAddressValidationContext(null, null);
+            var validationContext = new IPAddressValidationContext((string)null, null);
 
             // Validators take strings, so the port is checked in text form, the same way a typed
             // value is.

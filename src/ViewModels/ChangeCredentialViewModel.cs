@@ -142,7 +142,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
                 if (device.LegacyCommunication == false)
                 {
                     Credential credential = await _credentialRepository.GetCredentialAsync(device.Id);
-                    if (credential.CredentialType == CredentialType.CustomKey)
+                    if (credential?.CredentialType == CredentialType.CustomKey)
                     {
                         device.HasCredential = true;
                     }
@@ -172,7 +172,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
 
                 // Legacy devices store the key as an initial device user credential; other devices
                 // store a custom key.
-                CredentialType type = subjectType == SubjectType.LegacyKey ? CredentialType.InitialDeviceUser : CredentialType.CustomKey;
+                CredentialType type = subjectType == SubjectType.LegacyKey ? CredentialType.LegacyKey : CredentialType.CustomKey;
 
                 foreach (ChangeCustomKeyDeviceModel vmDevice in SelectedDevices)
                 {

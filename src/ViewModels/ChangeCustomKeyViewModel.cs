@@ -108,7 +108,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             set => SetProperty(ref _isBusy, value);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             this.Devices?.Clear();
             this.SelectedDevices?.Clear();
@@ -123,7 +123,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
                 Credential existingCredential =
                     await _credentialRepository.GetCredentialAsync(device.Id);
 
-                if (existingCredential.CredentialType == CredentialType.CustomKey)
+                if (existingCredential?.CredentialType == CredentialType.CustomKey)
                 {
                     device.HasCredential = true;
                 }
@@ -150,8 +150,8 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
                 return;
 
             var newCredentialType = subjectType == SubjectType.LegacyKey
-                ? CredentialType.LegacyPassword
-                : CredentialType.SmartSecKey;
+                ? CredentialType.LegacyKey
+                : CredentialType.CustomKey;
 
             foreach (ChangeCustomKeyDeviceModel device in this.SelectedDevices)
                 device.Credential = new Credential(customKey, newCredentialType);
@@ -204,7 +204,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             await _enrollCustomKeyService.EnrollCustomKeyAsync(device, vmDevice.Credential!, cts.Token)
                 .ConfigureAwait(continueOnCapturedContext: false);
 
-            await _credentialRepository.SetCredentialAsync(vmDevice.Id, vmDevice.Credential!)
+            await _credentialRepository.AddCredentialAsync(vmDevice.Id, vmDevice.Credential!)
                 .ConfigureAwait(false);
 
             await UpdateDeviceAsync(vmDevice).ConfigureAwait(false);

@@ -96,11 +96,11 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             // that do have a stored key. Faults go to errorHandler instead of being thrown here.
             this.MergeCredentialsAsync().FireAndForgetSafeAsync(false, errorHandler);
 
-            // With only legacy devices selected, the entered value is stored as a Custom
-            // credential; any other selection stores it as AMC. The command cannot run while the
+            // With only legacy devices selected, the entered value is stored as a LegacyKey
+            // credential; any other selection stores it as a CustomKey. The command cannot run while the
             // request dialog is already open, so only one dialog is shown at a time.
             this.ProvideKeyCommand = cmdFactory.CreateAsyncCommand(
-                _ => this.AssignCredentialAsync(this.OnlyLegacyDevices ? CredentialType.Custom : CredentialType.AMC, () => this._dialogService.ShowRequestCredentialDialogAsync(this.ChildViewModelContext, this.GetValidators(SubjectType.CustomKey))),
+                _ => this.AssignCredentialAsync(this.OnlyLegacyDevices ? CredentialType.LegacyKey : CredentialType.CustomKey, () => this._dialogService.ShowRequestCredentialDialogAsync(this.ChildViewModelContext, this.GetValidators(SubjectType.CustomKey))),
                 _ => this.CanCustomKeyRequested && !this._dialogService.IsRequestCredentialDialogShown);
 
             this.ProvideDisplayKeyCommand = cmdFactory.CreateAsyncCommand(
@@ -338,7 +338,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             {
                 // A custom key request is validated by the legacy rules only when every selected
                 // device is legacy; otherwise the SmartSec rules apply.
-                subjectType = this.SelectedDevices.All(x => x.LegacyCommunication) ? SubjectType.CustomKeyLegacy : SubjectType.CustomKeySmartSec;
+                subjectType = this.SelectedDevices.All(x => x.LegacyCommunication) ? SubjectType.LegacyKey : SubjectType.CustomKey;
             }
 
             return this._validatorProvider.GetValidators(subjectType);

@@ -155,7 +155,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         {
             var errors = new List<string>();
 
-            var validationResultCredA = await validators.IsValidAsync(context, CredentialA, cancellationToken, resetRequired: true);
+            var validationResultCredA = await validators.IsValidAsync(context, CredentialA, cancellationToken);
 
             if (!validationResultCredA.Success)
             {
@@ -181,7 +181,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         {
             var errors = new List<string>();
 
-            var validationResultCredB = await validators.IsValidAsync(context, CredentialB, cancellationToken, resetRequired: true);
+            var validationResultCredB = await validators.IsValidAsync(context, CredentialB, cancellationToken);
 
             if (!validationResultCredB.Success)
             {

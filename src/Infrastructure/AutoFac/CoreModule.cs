@@ -1,5 +1,8 @@
 using Autofac;
+using AutoMapper;
+using Ixdalin.AMCIPConfig.Core.Common;
 using Ixdalin.AMCIPConfig.Core.Configurations;
+using Ixdalin.AMCIPConfig.Core.Infrastructure.AutoMapper;
 using Ixdalin.AMCIPConfig.Core.Repositories;
 using Ixdalin.AMCIPConfig.Core.Services;
 using Ixdalin.AMCIPConfig.Core.Validators;
@@ -16,6 +19,17 @@ namespace Ixdalin.AMCIPConfig.Core.Infrastructure.AutoFac
     {
         protected override void Load(ContainerBuilder builder)
         {
+            // One messenger for the whole program, so every subscriber hears every publisher.
+            builder
+                .RegisterType<Messenger>()
+                .AsImplementedInterfaces()
+                .SingleInstance();
+
+            builder
+                .Register(_ => new MapperConfiguration(cfg => cfg.AddProfile<CoreProfile>()).CreateMapper())
+                .As<IMapper>()
+                .SingleInstance();
+
             // IOptions<AppOptions> is served by LazyOptions, so options are read through it on
             // access rather than captured when the container is built.
             builder

@@ -21,6 +21,9 @@ namespace Ixdalin.AMCIPConfig.Core.Infrastructure.AutoMapper
 
         public CoreProfile()
         {
+            // No member is mapped from a method; AutoMapper 10 fails on newer runtimes when it
+            // scans generic interface methods of a source type (string, IEquatable<T>).
+            ShouldMapMethod = _ => false;
             
             // Explicit member lists with all other members ignored mean a property added to a
             // target model stays unset until it is listed here.

@@ -11,8 +11,8 @@ namespace Ixdalin.AMCIPConfig.Core.Validators.DeviceValidators
     internal sealed class HostnameDeviceValidator : IDeviceValidator
     {
         /// <summary>
-        /// Groups devices by hostname, compared with the default case-sensitive string comparer.
-        /// State lasts until Reset.
+        /// Groups devices by hostname, compared ignoring case as host names are. State lasts until
+        /// Reset.
         /// </summary>
         private readonly Dictionary<string, HashSet<Device>> _dict;
 
@@ -21,7 +21,7 @@ namespace Ixdalin.AMCIPConfig.Core.Validators.DeviceValidators
         /// </summary>
         public HostnameDeviceValidator()
         {
-            _dict = new Dictionary<string, HashSet<Device>>();
+            _dict = new Dictionary<string, HashSet<Device>>(StringComparer.InvariantCultureIgnoreCase);
         }
 
         /// <inheritdoc/>

@@ -21,10 +21,10 @@ namespace Ixdalin.AMCIPConfig.Core.Validators.InputValidators
                 throw new ArgumentNullException(nameof(context));
             }
 
-            // Null is reported as empty; any other subject type throws.
+            // Null is reported as a bad address, as empty text is; any other subject type throws.
             var result = subject switch
             {
-                null => ValidationResult.Error(Resources.Validation_ErrorMsg_Legacy_EmptyString),
+                null => ValidationResult.Error(Resources.Validation_ErrorMsg_IP_Bad),
                 string str => Match(context, str),
                 SecureString s => Match(context, s.FromSecureString()),
                 _ => throw new NotSupportedException("This policy just supports String and SecureStrings!")

@@ -26,9 +26,7 @@ namespace Ixdalin.AMCIPConfig.Core.Validators.InputValidators
             switch (subject)
             {
                 case null:
-                    // A null mask reports the port empty-string message, not the mask one used for
-                    // an empty string below.
-                    isValid = ValidationResult.Error(Resources.Validation_ErrorMsg_Port_EmptyString);
+                    isValid = ValidationResult.Error(Resources.Validation_ErrorMsg_Mask_EmptyString);
                     break;
 
                 case string mask:
