@@ -39,6 +39,9 @@ namespace Ixdalin.AMCIPConfig
             var logFolder = Path.Combine(dataFolder, "Logs");
             var builder = new ContainerBuilder();
 
+            // The log folder exists from the start, so the one the options dialog names is there.
+            Directory.CreateDirectory(logFolder);
+
             builder.RegisterAssemblyModules(typeof(IMainWindowViewModel).Assembly);
 
             builder

@@ -9,27 +9,21 @@ using System.Threading.Tasks;
 
 namespace Ixdalin.Net.Amc.Communications
 {
-    /// <summary>
-    /// Receives a line for each request a factory built with it makes.
-    /// </summary>
+    /// <summary>Receives a line for each request a factory built with it makes.</summary>
     public interface IAmcLogger
     {
         /// <summary>Logs one request.</summary>
         void Log(string message);
     }
 
-    /// <summary>
-    /// An open session to a device; disposing it closes the session.
-    /// </summary>
+    /// <summary>An open session to a device; disposing it closes the session.</summary>
     public interface IClientSession<out T> : IDisposable
     {
         /// <summary>The client that talks to the device over this session.</summary>
         T Client { get; }
     }
 
-    /// <summary>
-    /// Supplies the keys a session to a secure device authenticates with.
-    /// </summary>
+    /// <summary>Supplies the keys a session to a secure device authenticates with.</summary>
     public interface IDeviceCommunicationKeyProvider
     {
         /// <summary>The custom key (derived master key) of the device at the endpoint, or null.</summary>
@@ -42,9 +36,7 @@ namespace Ixdalin.Net.Amc.Communications
         Task<(byte[] provisionKey, bool useDisplayKey)> GetProvisionKeyAsync(EndPoint endPoint, CancellationToken cancellationToken);
     }
 
-    /// <summary>
-    /// Addresses a device by its MAC address, for devices without a usable IP address.
-    /// </summary>
+    /// <summary>Addresses a device by its MAC address, for devices without a usable IP address.</summary>
     public sealed class MacEndPoint : EndPoint
     {
         /// <summary>Creates the endpoint of the device with the given MAC address.</summary>
@@ -59,9 +51,7 @@ namespace Ixdalin.Net.Amc.Communications
         public override string ToString() => MacAddress.ToString();
     }
 
-    /// <summary>
-    /// A session that holds its client; there is no connection to close.
-    /// </summary>
+    /// <summary>A session that holds its client; there is no connection to close.</summary>
     internal sealed class ClientSession<T> : IClientSession<T>
     {
         public ClientSession(T client)

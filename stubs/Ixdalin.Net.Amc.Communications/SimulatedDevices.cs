@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Security.Authentication;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
@@ -20,24 +21,18 @@ using Ixdalin.Security.SmartSec.KeyHandling;
 
 namespace Ixdalin.Net.Amc.Communications
 {
-    /// <summary>
-    /// One simulated device as the file stores it.
-    /// </summary>
+    /// <summary>One simulated device as the file stores it.</summary>
     internal sealed class SimulatedDevice
     {
         public string SerialNumber { get; set; }
         public string MacAddress { get; set; }
-        /// <summary>Current endpoint, e.g. "192.0.2.10:10001".</summary>
         public string Endpoint { get; set; }
         /// <summary>False for a device that is discovered but admits no session.</summary>
         public bool Answers { get; set; } = true;
         public AmcCapabilities Capabilities { get; set; }
         public NetworkSettings NetworkSettings { get; set; }
-        /// <summary>Password of a legacy device, or null.</summary>
         public string LegacyPassword { get; set; }
-        /// <summary>The 32 digits a secure device displays.</summary>
         public string DisplayKey { get; set; }
-        /// <summary>Base64 of the derived master key of a secure device's custom key, or null.</summary>
         public string CustomKey { get; set; }
         public string BootloaderVersion { get; set; }
         public string ApplicationVersion { get; set; }
@@ -50,9 +45,7 @@ namespace Ixdalin.Net.Amc.Communications
         };
     }
 
-    /// <summary>
-    /// Reads and writes the simulated devices and opens sessions to them.
-    /// </summary>
+    /// <summary>Reads and writes the simulated devices and opens sessions to them.</summary>
     internal static class SimulatedDevices
     {
         private static readonly object _fileLock = new object();
@@ -62,6 +55,7 @@ namespace Ixdalin.Net.Amc.Communications
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
             WriteIndented = true,
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             Converters = { new IPAddressConverter() },
         };
 
@@ -80,9 +74,7 @@ namespace Ixdalin.Net.Amc.Communications
         }
 
         /// <summary>Reads one device by serial number; it must still answer.</summary>
-        public static SimulatedDevice Get(string serialNumber) =>
-            Load().FirstOrDefault(d => d.SerialNumber == serialNumber && d.Answers)
-            ?? throw new TimeoutException($"Device {serialNumber} does not answer.");
+        public static SimulatedDevice Get(string serialNumber) => Find(Load(), serialNumber);
 
         /// <summary>Applies a change to one device and writes the file back.</summary>
         public static void Update(string serialNumber, Action<SimulatedDevice> change)
@@ -90,12 +82,14 @@ namespace Ixdalin.Net.Amc.Communications
             lock (_fileLock)
             {
                 var devices = Load();
-                var device = devices.FirstOrDefault(d => d.SerialNumber == serialNumber && d.Answers)
-                    ?? throw new TimeoutException($"Device {serialNumber} does not answer.");
-                change(device);
+                change(Find(devices, serialNumber));
                 File.WriteAllText(FilePath, JsonSerializer.Serialize(devices, _jsonOptions));
             }
         }
+
+        private static SimulatedDevice Find(List<SimulatedDevice> devices, string serialNumber) =>
+            devices.FirstOrDefault(d => d.SerialNumber == serialNumber && d.Answers)
+            ?? throw new TimeoutException($"Device {serialNumber} does not answer.");
 
         /// <summary>
         /// Opens a session to the device at the endpoint and returns its serial number. An unknown
@@ -140,18 +134,14 @@ namespace Ixdalin.Net.Amc.Communications
             return device.SerialNumber;
         }
 
-        /// <summary>
-        /// Writes addresses as text; a missing address reads as 0.0.0.0.
-        /// </summary>
+        /// <summary>Reads and writes addresses as text.</summary>
         private sealed class IPAddressConverter : JsonConverter<IPAddress>
         {
-            public override bool HandleNull => true;
-
             public override IPAddress Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
-                reader.GetString() is { Length: > 0 } text ? IPAddress.Parse(text) : IPAddress.Any;
+                IPAddress.Parse(reader.GetString());
 
             public override void Write(Utf8JsonWriter writer, IPAddress value, JsonSerializerOptions options) =>
-                writer.WriteStringValue((value ?? IPAddress.Any).ToString());
+                writer.WriteStringValue(value.ToString());
         }
     }
 }

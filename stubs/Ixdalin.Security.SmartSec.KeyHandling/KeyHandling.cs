@@ -11,9 +11,7 @@ using System.Text;
 
 namespace Ixdalin.Security.SmartSec.KeyHandling
 {
-    /// <summary>
-    /// The outcome of a key derivation: whether it succeeded and the derived key.
-    /// </summary>
+    /// <summary>The outcome of a key derivation: whether it succeeded and the derived key.</summary>
     public sealed class KeyResult
     {
         internal KeyResult(bool result, byte[] key)
@@ -22,16 +20,12 @@ namespace Ixdalin.Security.SmartSec.KeyHandling
             Key = key;
         }
 
-        /// <summary>True when the key could be derived.</summary>
         public bool Result { get; }
 
-        /// <summary>The derived key, null when <see cref="Result"/> is false.</summary>
         public byte[] Key { get; }
     }
 
-    /// <summary>
-    /// Derives the master key that a secure device stores for a custom key.
-    /// </summary>
+    /// <summary>Derives the master key that a secure device stores for a custom key.</summary>
     public static class MasterKey
     {
         internal const int Iterations = 10000;
@@ -60,9 +54,7 @@ namespace Ixdalin.Security.SmartSec.KeyHandling
         }
     }
 
-    /// <summary>
-    /// Derives the provisioning key from the display key a secure device shows.
-    /// </summary>
+    /// <summary>Derives the provisioning key from the display key a secure device shows.</summary>
     public static class DisplayKey
     {
         private const int _digits = 32;
@@ -84,9 +76,7 @@ namespace Ixdalin.Security.SmartSec.KeyHandling
         }
     }
 
-    /// <summary>
-    /// How strong a password is.
-    /// </summary>
+    /// <summary>How strong a password is.</summary>
     public enum PasswordStrengthLevel
     {
         /// <summary>Shorter than 8 characters, or fewer than two character classes.</summary>
@@ -99,9 +89,7 @@ namespace Ixdalin.Security.SmartSec.KeyHandling
         Strong,
     }
 
-    /// <summary>
-    /// The assessment of a password.
-    /// </summary>
+    /// <summary>The assessment of a password.</summary>
     public sealed class PasswordAssessment
     {
         internal PasswordAssessment(PasswordStrengthLevel strengthLevel)
@@ -109,13 +97,10 @@ namespace Ixdalin.Security.SmartSec.KeyHandling
             StrengthLevel = strengthLevel;
         }
 
-        /// <summary>The strength of the password.</summary>
         public PasswordStrengthLevel StrengthLevel { get; }
     }
 
-    /// <summary>
-    /// Rates passwords.
-    /// </summary>
+    /// <summary>Rates passwords.</summary>
     public static class PasswordAssessor
     {
         /// <summary>

@@ -30,8 +30,8 @@ namespace Ixdalin.AMCIPConfig.Views
         }
 
         /// <summary>
-        /// Shows the view model until it is closed or the input ends; runs its <c>LoadedCommand</c>
-        /// first, if it has one.
+        /// Shows the view model until it is closed or the input ends; first runs its
+        /// <c>LoadedCommand</c>, if it has one, as a WPF view does when loaded.
         /// </summary>
         /// <param name="viewModel">The view model to bind.</param>
         public async Task ShowAsync(object viewModel)
@@ -47,12 +47,13 @@ namespace Ixdalin.AMCIPConfig.Views
             try
             {
                 WriteLine($"== {name} ==");
-                Print(viewModel, string.Empty, 0);
 
                 if (Property(viewModel, "LoadedCommand")?.GetValue(viewModel) is ICommand loaded)
                 {
                     await RunAsync(loaded, "LoadedCommand").ConfigureAwait(false);
                 }
+
+                Print(viewModel, string.Empty, 0);
 
                 string line;
 
@@ -91,7 +92,6 @@ namespace Ixdalin.AMCIPConfig.Views
         /// </summary>
         public Task<string> ReadLineAsync()
         {
-            _output.Write("> ");
             return _input.ReadLineAsync();
         }
 

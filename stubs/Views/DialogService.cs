@@ -160,7 +160,7 @@ namespace Ixdalin.AMCIPConfig.Views
         {
             using (Open(key))
             {
-                _view.WriteLine($"Choose a file ({filter}) in {directory}: type its path, or an empty line to cancel");
+                _view.WriteLine($"Choose a file ({filter}) in {(string.IsNullOrEmpty(directory) ? "the current folder" : directory)}: type its path, or an empty line to cancel");
                 var line = await _view.ReadLineAsync().ConfigureAwait(false);
                 return string.IsNullOrWhiteSpace(line) ? null : Path.GetFullPath(Path.Combine(directory ?? string.Empty, line.Trim()));
             }

@@ -8,9 +8,7 @@ using System.Threading.Tasks;
 
 namespace Ixdalin.Net.Amc.Communications.AccessManagement
 {
-    /// <summary>
-    /// The client of an access session; the core only opens and closes the session.
-    /// </summary>
+    /// <summary>The client of an access session; the core only opens and closes the session.</summary>
     public sealed class TransparentSecureAccessClient
     {
         internal TransparentSecureAccessClient()
@@ -18,9 +16,7 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
         }
     }
 
-    /// <summary>
-    /// Creates access sessions.
-    /// </summary>
+    /// <summary>Creates access sessions.</summary>
     public sealed class TransparentSecureAccessClientFactory
     {
         private readonly IDeviceCommunicationKeyProvider _keyProvider;

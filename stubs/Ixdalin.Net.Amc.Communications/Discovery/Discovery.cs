@@ -14,9 +14,7 @@ using Ixdalin.Net.Amc.Communications.NetworkConfiguration;
 
 namespace Ixdalin.Net.Amc.Communications.Discovery
 {
-    /// <summary>
-    /// What a device can do.
-    /// </summary>
+    /// <summary>What a device can do.</summary>
     public sealed class AmcCapabilities
     {
         [JsonConstructor]
@@ -27,19 +25,14 @@ namespace Ixdalin.Net.Amc.Communications.Discovery
             UsesSecureCommunicationModel = usesSecureCommunicationModel;
         }
 
-        /// <summary>The device's port can be changed.</summary>
         public bool CanChangePort { get; }
 
-        /// <summary>The device can use a gateway.</summary>
         public bool CanSetGateway { get; }
 
-        /// <summary>The device talks DTLS and authenticates sessions with keys.</summary>
         public bool UsesSecureCommunicationModel { get; }
     }
 
-    /// <summary>
-    /// The security state a device announces.
-    /// </summary>
+    /// <summary>The security state a device announces.</summary>
     public sealed class AmcSecurityDetail
     {
         internal AmcSecurityDetail(SecureString legacyPassword, bool hasCustomKey)
@@ -48,16 +41,12 @@ namespace Ixdalin.Net.Amc.Communications.Discovery
             HasCustomKey = hasCustomKey;
         }
 
-        /// <summary>The password of a legacy device, or null.</summary>
         public SecureString LegacyPassword { get; }
 
-        /// <summary>A secure device holds a custom key.</summary>
         public bool HasCustomKey { get; }
     }
 
-    /// <summary>
-    /// A device that answered a discovery.
-    /// </summary>
+    /// <summary>A device that answered a discovery.</summary>
     public sealed class DiscoveredAmcDevice
     {
         internal DiscoveredAmcDevice(SimulatedDevice device)
@@ -68,41 +57,25 @@ namespace Ixdalin.Net.Amc.Communications.Discovery
             NetworkSettings = device.NetworkSettings;
             Capabilities = device.Capabilities;
 
-            SecureString password = null;
-            if (device.LegacyPassword != null)
-            {
-                password = new SecureString();
-                foreach (var c in device.LegacyPassword)
-                {
-                    password.AppendChar(c);
-                }
-                password.MakeReadOnly();
-            }
-            SecurityDetail = new AmcSecurityDetail(password, device.CustomKey != null);
+            SecurityDetail = new AmcSecurityDetail(
+                device.LegacyPassword == null ? null : new NetworkCredential(string.Empty, device.LegacyPassword).SecurePassword,
+                device.CustomKey != null);
         }
 
-        /// <summary>The device's MAC address.</summary>
         public PhysicalAddress MacAddress { get; }
 
-        /// <summary>The device's serial number.</summary>
         public string SerialNumber { get; }
 
-        /// <summary>The endpoint the device answers at now.</summary>
         public IPEndPoint CurrentIpEndpoint { get; }
 
-        /// <summary>The device's stored network settings.</summary>
         public NetworkSettings NetworkSettings { get; }
 
-        /// <summary>What the device can do.</summary>
         public AmcCapabilities Capabilities { get; }
 
-        /// <summary>The device's security state.</summary>
         public AmcSecurityDetail SecurityDetail { get; }
     }
 
-    /// <summary>
-    /// Discovers devices.
-    /// </summary>
+    /// <summary>Discovers devices.</summary>
     public sealed class AmcDiscoveryClient
     {
         private readonly Subject<DiscoveredAmcDevice> _discovered = new Subject<DiscoveredAmcDevice>();
@@ -135,9 +108,7 @@ namespace Ixdalin.Net.Amc.Communications.Discovery
         }
     }
 
-    /// <summary>
-    /// Creates discovery sessions.
-    /// </summary>
+    /// <summary>Creates discovery sessions.</summary>
     public sealed class AmcDiscoveryClientFactory
     {
         private readonly IAmcLogger _logger;

@@ -18,9 +18,7 @@ using System.Threading.Tasks;
 
 namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
 {
-    /// <summary>
-    /// A firmware version.
-    /// </summary>
+    /// <summary>A firmware version.</summary>
     public sealed class FirmwareVersion
     {
         internal FirmwareVersion(string version)
@@ -35,16 +33,12 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             DisplayVersion = string.Join(".", groups.Select(g => g.TrimStart('0').PadLeft(1, '0')));
         }
 
-        /// <summary>The version as the device stores it, e.g. "01.02.0003".</summary>
         public string Version { get; }
 
-        /// <summary>The version as shown, e.g. "1.2.3".</summary>
         public string DisplayVersion { get; }
     }
 
-    /// <summary>
-    /// The bootloader and application versions of a device.
-    /// </summary>
+    /// <summary>The bootloader and application versions of a device.</summary>
     public sealed class AmcFirmwareVersion
     {
         internal AmcFirmwareVersion(FirmwareVersion bootloaderVersion, FirmwareVersion applicationVersion)
@@ -53,16 +47,12 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             ApplicationVersion = applicationVersion;
         }
 
-        /// <summary>The bootloader's version, or null.</summary>
         public FirmwareVersion BootloaderVersion { get; }
 
-        /// <summary>The application's version, or null.</summary>
         public FirmwareVersion ApplicationVersion { get; }
     }
 
-    /// <summary>
-    /// What a firmware file says about itself.
-    /// </summary>
+    /// <summary>What a firmware file says about itself.</summary>
     public sealed class FirmwareMetadata
     {
         internal FirmwareMetadata(FirmwareVersion firmwareVersion)
@@ -70,7 +60,6 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             FirmwareVersion = firmwareVersion;
         }
 
-        /// <summary>The version of the firmware in the file.</summary>
         public FirmwareVersion FirmwareVersion { get; }
     }
 
@@ -82,10 +71,9 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
         private const string _magic = "AMCFW";
         private const int _maxHeaderLength = 64;
 
-        /// <summary>
-        /// Reads the firmware from the start of the stream, wherever the stream stands.
-        /// </summary>
+        /// <summary>Reads the firmware from the start of the stream, wherever the stream stands.</summary>
         /// <exception cref="InvalidDataException">The stream holds no firmware.</exception>
+        /// <exception cref="FormatException">The header's version is not a version.</exception>
         public Firmware(Stream stream)
         {
             if (stream == null) throw new ArgumentNullException(nameof(stream));
@@ -108,55 +96,31 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
                 throw new InvalidDataException("The stream holds no firmware header.");
             }
 
-            FirmwareVersion version;
-            try
-            {
-                version = new FirmwareVersion(fields[1]);
-            }
-            catch (FormatException e)
-            {
-                throw new InvalidDataException(e.Message, e);
-            }
-
             Payload = new byte[length];
             if (stream.ReadAtLeast(Payload, length, throwOnEndOfStream: false) != length || stream.ReadByte() >= 0)
             {
                 throw new InvalidDataException($"The firmware payload is not {length} bytes long.");
             }
 
-            Metadata = new FirmwareMetadata(version);
+            Metadata = new FirmwareMetadata(new FirmwareVersion(fields[1]));
         }
 
-        /// <summary>What the firmware says about itself.</summary>
         public FirmwareMetadata Metadata { get; }
 
         internal byte[] Payload { get; }
     }
 
-    /// <summary>
-    /// The stages of a firmware download, in order.
-    /// </summary>
+    /// <summary>The stages of a firmware download, in order.</summary>
     public enum FirmwareDownloadStage
     {
-        /// <summary>The device prepares for the download.</summary>
         Preparing,
-
-        /// <summary>The device erases its flash.</summary>
         Erasing,
-
-        /// <summary>The payload is transferred.</summary>
         Transferring,
-
-        /// <summary>The device checks the transferred payload.</summary>
         Verifying,
-
-        /// <summary>The device restarts with the new firmware.</summary>
         Restarting,
     }
 
-    /// <summary>
-    /// Progress of a firmware download.
-    /// </summary>
+    /// <summary>Progress of a firmware download.</summary>
     public sealed class FirmwareDownloadProgress
     {
         internal FirmwareDownloadProgress(FirmwareDownloadStage stage, double progress)
@@ -165,16 +129,12 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             Progress = progress;
         }
 
-        /// <summary>The current stage.</summary>
         public FirmwareDownloadStage Stage { get; }
 
-        /// <summary>The fraction of the stage done, 0 to 1.</summary>
         public double Progress { get; }
     }
 
-    /// <summary>
-    /// Reads a device's firmware versions and downloads firmware to it.
-    /// </summary>
+    /// <summary>Reads a device's firmware versions and downloads firmware to it.</summary>
     public sealed class FirmwareClient
     {
         private const int _blockSize = 16;
@@ -217,30 +177,25 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             }
 
             Report(FirmwareDownloadStage.Preparing, 0);
-            SimulatedDevices.Get(_serialNumber);
-            Report(FirmwareDownloadStage.Preparing, 1);
-
-            Report(FirmwareDownloadStage.Erasing, 0);
             var flash = new byte[firmware.Payload.Length];
+            Report(FirmwareDownloadStage.Preparing, 1);
+            Report(FirmwareDownloadStage.Erasing, 0);
             Array.Fill(flash, (byte)0xFF);
             Report(FirmwareDownloadStage.Erasing, 1);
-
             for (var offset = 0; offset < flash.Length; offset += _blockSize)
             {
                 Report(FirmwareDownloadStage.Transferring, (double)offset / flash.Length);
-                var count = Math.Min(_blockSize, flash.Length - offset);
-                Array.Copy(firmware.Payload, offset, flash, offset, count);
+                Array.Copy(firmware.Payload, offset, flash, offset, Math.Min(_blockSize, flash.Length - offset));
             }
             Report(FirmwareDownloadStage.Transferring, 1);
-
             Report(FirmwareDownloadStage.Verifying, 0);
             if (!flash.AsSpan().SequenceEqual(firmware.Payload))
             {
                 throw new InvalidDataException("The transferred firmware does not verify.");
             }
             Report(FirmwareDownloadStage.Verifying, 1);
-
             Report(FirmwareDownloadStage.Restarting, 0);
+
             var version = firmware.Metadata.FirmwareVersion.Version;
             SimulatedDevices.Update(_serialNumber, device =>
             {
@@ -258,9 +213,7 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
         }
     }
 
-    /// <summary>
-    /// Creates firmware sessions.
-    /// </summary>
+    /// <summary>Creates firmware sessions.</summary>
     public sealed class FirmwareClientFactory
     {
         private readonly IAmcLogger _logger;
@@ -280,11 +233,8 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
         }
 
         /// <summary>Opens an authenticated session to the device at the endpoint.</summary>
-        public async Task<IClientSession<FirmwareClient>> CreateClientSessionAsync(EndPoint endpoint, CancellationToken cancellationToken)
-        {
-            var serialNumber = await SimulatedDevices.OpenSessionAsync(endpoint, _keyProvider, _logger, "Firmware", cancellationToken)
-                .ConfigureAwait(false);
-            return new ClientSession<FirmwareClient>(new FirmwareClient(serialNumber, _logger));
-        }
+        public async Task<IClientSession<FirmwareClient>> CreateClientSessionAsync(EndPoint endpoint, CancellationToken cancellationToken) =>
+            new ClientSession<FirmwareClient>(new FirmwareClient(
+                await SimulatedDevices.OpenSessionAsync(endpoint, _keyProvider, _logger, "Firmware", cancellationToken).ConfigureAwait(false), _logger));
     }
 }

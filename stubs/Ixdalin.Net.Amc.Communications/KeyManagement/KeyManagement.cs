@@ -9,9 +9,7 @@ using System.Threading.Tasks;
 
 namespace Ixdalin.Net.Amc.Communications.KeyManagement
 {
-    /// <summary>
-    /// Changes a device's credential.
-    /// </summary>
+    /// <summary>Changes a device's credential.</summary>
     public interface IKeyManagementClient
     {
         /// <summary>Sets the device's key: a derived master key, or a legacy password's bytes.</summary>
@@ -21,9 +19,7 @@ namespace Ixdalin.Net.Amc.Communications.KeyManagement
         Task ClearCredentialAsync(CancellationToken cancellationToken);
     }
 
-    /// <summary>
-    /// Changes a simulated device's credential.
-    /// </summary>
+    /// <summary>Changes a simulated device's credential.</summary>
     internal sealed class KeyManagementClient : IKeyManagementClient
     {
         private readonly string _serialNumber;
@@ -69,9 +65,7 @@ namespace Ixdalin.Net.Amc.Communications.KeyManagement
         }
     }
 
-    /// <summary>
-    /// Creates key management sessions.
-    /// </summary>
+    /// <summary>Creates key management sessions.</summary>
     public sealed class KeyManagementClientFactory
     {
         private readonly IAmcLogger _logger;
@@ -91,11 +85,8 @@ namespace Ixdalin.Net.Amc.Communications.KeyManagement
         }
 
         /// <summary>Opens an authenticated session to the device at the endpoint.</summary>
-        public async Task<IClientSession<IKeyManagementClient>> CreateClientSessionAsync(EndPoint endpoint, CancellationToken cancellationToken)
-        {
-            var serialNumber = await SimulatedDevices.OpenSessionAsync(endpoint, _keyProvider, _logger, "KeyManagement", cancellationToken)
-                .ConfigureAwait(false);
-            return new ClientSession<IKeyManagementClient>(new KeyManagementClient(serialNumber, _logger));
-        }
+        public async Task<IClientSession<IKeyManagementClient>> CreateClientSessionAsync(EndPoint endpoint, CancellationToken cancellationToken) =>
+            new ClientSession<IKeyManagementClient>(new KeyManagementClient(
+                await SimulatedDevices.OpenSessionAsync(endpoint, _keyProvider, _logger, "KeyManagement", cancellationToken).ConfigureAwait(false), _logger));
     }
 }

@@ -8,9 +8,7 @@ using System.Threading.Tasks;
 
 namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
 {
-    /// <summary>
-    /// A device's network settings; an address not given is 0.0.0.0.
-    /// </summary>
+    /// <summary>A device's network settings; an address not given is 0.0.0.0.</summary>
     public sealed class NetworkSettings
     {
         /// <summary>Creates the settings.</summary>
@@ -26,31 +24,22 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
             SubnetMask = subnetMask ?? IPAddress.Any;
         }
 
-        /// <summary>The host name.</summary>
         public string Hostname { get; }
 
-        /// <summary>The device takes its address from DHCP.</summary>
         public bool UseDhcp { get; }
 
-        /// <summary>The address used when DHCP is off.</summary>
         public IPAddress StaticAddress { get; }
 
-        /// <summary>The port the device listens on.</summary>
         public int Port { get; }
 
-        /// <summary>The device uses the gateway.</summary>
         public bool UseGateway { get; }
 
-        /// <summary>The gateway's address.</summary>
         public IPAddress GatewayAddress { get; }
 
-        /// <summary>The subnet mask.</summary>
         public IPAddress SubnetMask { get; }
     }
 
-    /// <summary>
-    /// Changes a device's network settings.
-    /// </summary>
+    /// <summary>Changes a device's network settings.</summary>
     public sealed class NetworkConfigurationClient
     {
         private readonly string _serialNumber;
@@ -82,9 +71,7 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
         }
     }
 
-    /// <summary>
-    /// Creates network configuration sessions.
-    /// </summary>
+    /// <summary>Creates network configuration sessions.</summary>
     public sealed class NetworkConfigurationClientFactory
     {
         private readonly IAmcLogger _logger;
@@ -104,11 +91,8 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
         }
 
         /// <summary>Opens an authenticated session to the device at the endpoint.</summary>
-        public async Task<IClientSession<NetworkConfigurationClient>> CreateClientSessionAsync(EndPoint endpoint, CancellationToken cancellationToken)
-        {
-            var serialNumber = await SimulatedDevices.OpenSessionAsync(endpoint, _keyProvider, _logger, "NetworkConfiguration", cancellationToken)
-                .ConfigureAwait(false);
-            return new ClientSession<NetworkConfigurationClient>(new NetworkConfigurationClient(serialNumber, _logger));
-        }
+        public async Task<IClientSession<NetworkConfigurationClient>> CreateClientSessionAsync(EndPoint endpoint, CancellationToken cancellationToken) =>
+            new ClientSession<NetworkConfigurationClient>(new NetworkConfigurationClient(
+                await SimulatedDevices.OpenSessionAsync(endpoint, _keyProvider, _logger, "NetworkConfiguration", cancellationToken).ConfigureAwait(false), _logger));
     }
 }
