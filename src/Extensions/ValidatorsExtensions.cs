@@ -46,9 +46,8 @@ namespace Ixdalin.AMCIPConfig.Core.Extensions
                 // Any validator exception, including cancellation, yields a generic internal error
                 // result instead of propagating.
                 errorHandler?.Handle(ex);
+                return ValidationResult.Error(string.Format(Resources.Validation_ErrorMsg_InternalError, ex.Message));
             }
-
-            return ValidationResult.Error(Resources.Validation_ErrorMsg_InternalError);
         }
     }
 }

@@ -6,13 +6,19 @@ using Ixdalin.AMCIPConfig.Contracts;
 namespace Ixdalin.AMCIPConfig.Views
 {
     /// <summary>
-    /// Runs the action at once on the calling thread.
+    /// Runs the action at once on the calling thread, one action at a time as the UI thread does.
     /// </summary>
     internal sealed class WpfContext : IWpfContext
     {
+        private static readonly object Gate = new object();
+
         public Task InvokeAsync(Action action)
         {
-            action();
+            lock (Gate)
+            {
+                action();
+            }
+
             return Task.CompletedTask;
         }
     }

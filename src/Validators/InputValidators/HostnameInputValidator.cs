@@ -72,7 +72,7 @@ namespace Ixdalin.AMCIPConfig.Core.Validators.InputValidators
 
             if (!_nameRegexFormat.IsMatch(hostname))
             {
-                return ValidationResult.Error(Resources.Validation_Error_Hostname_StartEnd);
+                return ValidationResult.Error(string.Format(Resources.Validation_Error_Hostname_StartEnd, hostname));
             }
 
             if (_nameRegexNumeric.IsMatch(hostname))

@@ -43,6 +43,7 @@ namespace Ixdalin.Net.Amc.Communications.Discovery
 
         public SecureString LegacyPassword { get; }
 
+        /// <summary>True when the device holds a key of the user's: a custom key, or a legacy password.</summary>
         public bool HasCustomKey { get; }
     }
 
@@ -59,7 +60,7 @@ namespace Ixdalin.Net.Amc.Communications.Discovery
 
             SecurityDetail = new AmcSecurityDetail(
                 device.LegacyPassword == null ? null : new NetworkCredential(string.Empty, device.LegacyPassword).SecurePassword,
-                device.CustomKey != null);
+                device.CustomKey != null || device.LegacyPassword != null);
         }
 
         public PhysicalAddress MacAddress { get; }
