@@ -7,6 +7,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 
@@ -88,11 +89,13 @@ namespace Ixdalin.AMCIPConfig.Views
         }
 
         /// <summary>
-        /// Reads one line of input; null at the end of the input.
+        /// Reads one line of input on a thread of its own, as WPF takes input on its UI thread and
+        /// not on a pool thread, so that background work goes on while the user types; null at
+        /// the end of the input.
         /// </summary>
         public Task<string> ReadLineAsync()
         {
-            return _input.ReadLineAsync();
+            return Task.Factory.StartNew(_input.ReadLine, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         /// <summary>
