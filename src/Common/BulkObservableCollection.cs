@@ -217,7 +217,9 @@ namespace Ixdalin.AMCIPConfig.Core.Common
                     // Null elements are skipped without error. For example, AddRange over { a,
                     // null, b } adds two items and raises one Reset. This differs from Add, Remove
                     // and Contains, which throw on null.
-                    foreach (var item in items.Where(x => x != null))
+                    // The items are copied first, so a lazy filter over this same collection is
+                    // not read while the collection changes.
+                    foreach (var item in items.Where(x => x != null).ToList())
                         action(item);
                 });
             }

@@ -128,7 +128,8 @@ namespace Ixdalin.AMCIPConfig.Core.Extensions
 
             var maskValue = LongFromIpv4(mask);
 
-            if(BitBlockCount(maskValue) != 1)
+            // The one block of ones must start at the highest bit.
+            if(BitBlockCount(maskValue) != 1 || (maskValue & 0x80000000) == 0)
             {
                 return false;
             }

@@ -23,7 +23,7 @@ namespace Ixdalin.AMCIPConfig.Core.Extensions
                 result = list[pos];
             }
 
-            return null != result;
+            return pos >= 0 && pos < list.Count && null != result;
         }
     }
 }

@@ -46,6 +46,7 @@ namespace Ixdalin.AMCIPConfig.Core.Models
         public object Clone()
         {
             var stream = new MemoryStream();
+            Stream.Seek(0, SeekOrigin.Begin);
             Stream.CopyTo(stream);
             Stream.Seek(0, SeekOrigin.Begin);
 

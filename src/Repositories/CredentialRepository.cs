@@ -129,10 +129,19 @@ namespace Ixdalin.AMCIPConfig.Core.Repositories
             }
 
             // A credential the validator rejects is removed, which also publishes a change message
-            // for that device.
+            // for that device. Only the checked credential is removed, under the lock, so one
+            // stored for the device in the meantime stays.
             if (!this._deviceCredentialValidator.Validate(device, credential))
             {
-                await RemoveCredentialAsync(device.Id).ConfigureAwait(false);
+                using (await this._asyncLock.LockAsync().ConfigureAwait(false))
+                {
+                    if (!this._repository.Remove(new KeyValuePair<string, Credential>(device.Id, credential)))
+                    {
+                        return;
+                    }
+                }
+
+                this._messenger.Publish(new CredentialChangedMessage(device.Id, null));
             }
         }
     }

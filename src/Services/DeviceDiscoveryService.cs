@@ -144,9 +144,9 @@ namespace Ixdalin.AMCIPConfig.Core.Services
                 {
                     _logger.LogDebug("Device discovery was canceled");
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    _logger.LogError("Device discovery failed");
+                    _logger.LogError(ex, "Device discovery failed");
                 }
             }
         }

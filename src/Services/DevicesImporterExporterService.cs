@@ -41,18 +41,17 @@ namespace Ixdalin.AMCIPConfig.Core.Services
                 throw new ArgumentNullException(nameof(file));
             }
 
-            // The repository is cleared before reading, so even a missing file, an empty list or a
-            // read that returns null leaves the list empty.
-            await _repository.RemoveAllAsync().ConfigureAwait(false);
             var text = await _file.ReadAllTextAsync(file).ConfigureAwait(false);
             if (text == null)
             {
                 return;
             }
 
-            // A JSON null or empty array adds nothing. Malformed JSON throws after the repository
-            // has already been cleared.
+            // The repository is cleared only after the file was read and parsed, so a missing,
+            // unreadable or malformed file leaves the list as it was. A JSON null or empty array
+            // leaves it empty.
             var devices = JsonConvert.DeserializeObject<List<NetworkModels.Device>>(text, _jsonSettings);
+            await _repository.RemoveAllAsync().ConfigureAwait(false);
             if (devices?.Count > 0)
             {
                 await _repository.AddAsync(devices.ToArray()).ConfigureAwait(false);
@@ -152,7 +151,7 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             }
 
             /// <summary>
-            /// A null or empty secure string writes no value. A non-empty one becomes sixteen X
+            /// An empty secure string is written as null. A non-empty one becomes sixteen X
             /// characters whatever its length, so the export records only that a secret existed.
             /// </summary>
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
@@ -163,6 +162,10 @@ namespace Ixdalin.AMCIPConfig.Core.Services
                     // Never expose the secured value in plaintext!
                     // Instead, provide something which can be easily identified but does not indicate the actual string.
                     writer.WriteValue(new string('X', 16));
+                }
+                else
+                {
+                    writer.WriteNull();
                 }
             }
 

@@ -56,8 +56,8 @@ namespace Ixdalin.AMCIPConfig.Core.Services
                 await clientFactory.CreateClientSessionAsync(device.EndPoint, cancellationToken)
                     .ConfigureAwait(continueOnCapturedContext: false);
 
-            // Only the credential change is guarded; failures while creating the session,
-            // including timeout cancellation, still reach the caller.
+            // Failures of the credential change are logged and rethrown; failures while creating
+            // the session, including timeout cancellation, reach the caller directly.
             try
             {
                 await session.Client.ChangeCredentialAsync(DeriveKey(device, credential), cancellationToken)
@@ -66,6 +66,7 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             catch (Exception e)
             {
                 _logger.LogError(e, "Failed to enroll credential for device: {0}", device);
+                throw;
             }
         }
 
@@ -83,8 +84,8 @@ namespace Ixdalin.AMCIPConfig.Core.Services
                 await clientFactory.CreateClientSessionAsync(device.EndPoint, cancellationToken)
                     .ConfigureAwait(continueOnCapturedContext: false);
 
-            // As with enrollment, only the clear call is guarded; session creation errors still
-            // reach the caller.
+            // As with enrollment, failures of the clear call are logged and rethrown; session
+            // creation errors reach the caller directly.
             try
             {
                 await session.Client.ClearCredentialAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -92,6 +93,7 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             catch (Exception e)
             {
                 _logger.LogError(e, "Failed to enroll credential for device: {0}", device);
+                throw;
             }
         }
         

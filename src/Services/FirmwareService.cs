@@ -152,6 +152,7 @@ namespace Ixdalin.AMCIPConfig.Core.Services
                     // of the using block while the returned stream stays readable.
                     MemoryStream memoryStream = new MemoryStream();
                     outputStream.CopyTo(memoryStream);
+                    memoryStream.Seek(0, SeekOrigin.Begin);
 
                     var firmware = new Ixdalin.Net.Amc.Communications.FirmwareManagement.Firmware(memoryStream);
 

@@ -72,8 +72,8 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
 
             this.LoadedCommand = cmdFactory.CreateDelegateCommand(_ => { this.SelectFirstDevice(); }, null);
 
-            // Selection is seeded here and again on load, so one device can be added to
-            // SelectedDevices twice if it was cleared in between.
+            // Selection is seeded here and again on load; a device already selected is not added
+            // a second time.
             this.SelectFirstDevice();
         }
 
@@ -161,8 +161,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             await Task.WhenAll(this.SelectedDevices.Where(x => x.Credential is not null)
                 .Select(EnrollCustomKeyAsync)).ConfigureAwait(false);
 
-            // This runs only when no enrollment threw, and then marks every selected device,
-            // including any whose network change was only logged as failed by the service.
+            // This runs only when no enrollment threw, and then marks every selected device.
             foreach (ChangeCustomKeyDeviceModel device in this.SelectedDevices)
                 device.HasCredential = true;
         }
@@ -241,7 +240,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
 
         private void SelectFirstDevice()
         {
-            if (this.Devices.Count > 0)
+            if (this.Devices.Count > 0 && !this.SelectedDevices.Contains(this.Devices.First()))
                 this.SelectedDevices.Add(this.Devices.First());
         }
 

@@ -33,6 +33,8 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
 
         private readonly ViewModelContext _context;
 
+        private readonly Task _mergeCredentialsTask;
+
         private bool _isBusy;
 
         #endregion
@@ -94,7 +96,8 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             // Stored credentials load in the background, one device at a time, after the
             // constructor returns. Until the load ends, Credential can still be null on devices
             // that do have a stored key. Faults go to errorHandler instead of being thrown here.
-            this.MergeCredentialsAsync().FireAndForgetSafeAsync(false, errorHandler);
+            this._mergeCredentialsTask = this.MergeCredentialsAsync();
+            this._mergeCredentialsTask.FireAndForgetSafeAsync(false, errorHandler);
 
             // With only legacy devices selected, the entered value is stored as a LegacyKey
             // credential; any other selection stores it as a CustomKey. The command cannot run while the
@@ -288,6 +291,10 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         {
             using (this.StartBusyIndication())
             {
+                // The background load is awaited first, so a device whose stored credential was
+                // not yet loaded is not taken for a cleared one.
+                await this._mergeCredentialsTask.ConfigureAwait(false);
+
                 // Every device is written on save. A device with a credential is added to the
                 // repository; a device without one is removed, so cleared devices lose their
                 // stored key. The calls run at the same time, and if any of them fails, WhenAll

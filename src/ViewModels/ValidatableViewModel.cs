@@ -246,7 +246,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
                     }
                 }
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 //ignored
             }

@@ -175,7 +175,12 @@ namespace Ixdalin.AMCIPConfig.Core.Tests
         {
             using var exporting = new TestProgram();
             var file = Path.Combine(Path.GetDirectoryName(exporting.DevicesFile), "list.mdx");
-            await TypeAsync(exporting, await ScanAsync(exporting), "run ExportCommand", file);
+            var malformed = Path.Combine(Path.GetDirectoryName(exporting.DevicesFile), "malformed.mdx");
+            File.WriteAllText(malformed, "[{\"MacAddress\":");
+            var output = await TypeAsync(exporting, await ScanAsync(exporting), "run ExportCommand", file, "run ImportCommand", malformed);
+
+            Assert.Contains("error: ", output);
+            Assert.Equal(6, (await exporting.Resolve<IDeviceRepository>().GetAllAsync()).Count());
 
             using var importing = new TestProgram();
             var viewModel = (MainWindowViewModel)importing.Resolve<IMainWindowViewModel>();

@@ -62,6 +62,7 @@ namespace Ixdalin.AMCIPConfig.Core.Tests
         [InlineData("255.255.255.254", false)]
         [InlineData("255.255.255.255", false)]
         [InlineData("255.0.255.0", false)]
+        [InlineData("0.255.255.0", false)]
         [InlineData("0.0.0.0", false)]
         public void IsValidCidrMask_HoldsForOneBlockOfOnes(string mask, bool expected)
         {
