@@ -15,7 +15,7 @@ namespace Ixdalin.AMCIPConfig.Core.Messages
             if (progress < 0) progress = 0;
             if (progress > 100) progress = 100;
 
-            if (numStages < 1) throw new ArgumentException("At least one stage must exist", nameof(stageNo));
+            if (numStages < 1) throw new ArgumentException("At least one stage must exist", nameof(numStages));
             // StageNo is only bounded above; zero or negative values pass through.
             if (stageNo > numStages) throw new ArgumentOutOfRangeException(nameof(stageNo));
 

@@ -45,7 +45,15 @@ namespace Ixdalin.AMCIPConfig.Core.Models
         public Firmware NewFirmware
         {
             get => _newFirmware;
-            set => SetProperty(ref _newFirmware, value);
+            set
+            {
+                // The model owns its firmware, so the one that is replaced is disposed.
+                var previous = _newFirmware;
+                if (SetProperty(ref _newFirmware, value))
+                {
+                    previous?.Dispose();
+                }
+            }
         }
 
         public string UpgradeStage
@@ -69,8 +77,8 @@ namespace Ixdalin.AMCIPConfig.Core.Models
 
         public void Dispose()
         {
-            // A firmware replaced through the setter is not disposed here; only the current one
-            // is.
+            // A firmware replaced through the setter was disposed there; only the current one is
+            // left.
             NewFirmware?.Dispose();
         }
 

@@ -17,8 +17,7 @@ namespace Ixdalin.AMCIPConfig.Core.Models
             // parameters are not enforced at runtime, only these checks are.
             if (string.IsNullOrEmpty(hostname))
                 throw new ArgumentNullException(nameof(hostname));
-            // Port 0 passes this check although the Range attribute starts at 1.
-            if (port < 0 || port > 65535)
+            if (port < 1 || port > 65535)
                 throw new ArgumentOutOfRangeException(nameof(port));
             if (hostname.Length > 14)
                 throw new ArgumentException("Name exceeds max. length of 14 chars", nameof(hostname));

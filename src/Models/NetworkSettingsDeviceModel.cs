@@ -172,8 +172,9 @@ namespace Ixdalin.AMCIPConfig.Core.Models
 
         private Task<string> ValidateUseGatewayAsync(NetworkSettingsDeviceModel networkSettings)
         {
-            // Validation of static ip and gateway depends on enabled/disabled gateway
+            // Validation of static ip, mask and gateway depends on enabled/disabled gateway
             RaisePropertyChanged(nameof(StaticAddress));
+            RaisePropertyChanged(nameof(SubnetMask));
             // Returning null means the toggle itself is always valid; it only triggers the
             // dependent rules.
             RaisePropertyChanged(nameof(GatewayAddress));

@@ -311,8 +311,14 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             foreach (var device in this.Devices)
             {
                 // The value from the repository replaces the device's credential even when it is
-                // null. A device with nothing stored therefore ends up with no credential.
-                device.Credential = await this._credentialRepository.GetCredentialAsync(device.Id).ConfigureAwait(false);
+                // null. A device with nothing stored therefore ends up with no credential. A
+                // credential the user assigned while the value was loading is kept.
+                var credential = device.Credential;
+                var storedCredential = await this._credentialRepository.GetCredentialAsync(device.Id).ConfigureAwait(false);
+                if (device.Credential == credential)
+                {
+                    device.Credential = storedCredential;
+                }
             }
         }
 

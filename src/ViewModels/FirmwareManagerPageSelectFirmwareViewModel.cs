@@ -144,7 +144,6 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             // since a row disposes its firmware.
             foreach (var row in Devices.Where(d => d.HintMsg == null))
             {
-                row.NewFirmware?.Dispose();
                 row.NewFirmware = (Firmware)firmware.Clone();
             }
         }

@@ -87,9 +87,16 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
 
         private async Task EstimateStrengthAsync()
         {
-            if (CredentialA != null)
+            var credential = CredentialA;
+            if (credential != null)
             {
-                CredentialStrength = await _passwordAssessor.EstimatePasswordStrengthAsync(CredentialA);
+                var strength = await _passwordAssessor.EstimatePasswordStrengthAsync(credential);
+
+                // An estimate that finishes after the entry changed again is dropped.
+                if (credential == CredentialA)
+                {
+                    CredentialStrength = strength;
+                }
             }
             else
             {

@@ -29,6 +29,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         private readonly AsyncLock _asyncLock;
 
         private bool _isValidating;
+        private int _runningValidations;
 
         protected ValidatableViewModel(IWpfContext wpfContext, ICommandManager commandManager)
         {
@@ -134,8 +135,8 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
                 cancellationToken = currentCancellationTokenSource.Token;
             }
 
-            // Validators may ignore the token, so an older run can still finish after a newer one
-            // and overwrite its result.
+            // Validators may ignore the token, so an older run can still finish after a newer one;
+            // its result is then dropped, as a cancelled run's is.
             await PerformValidationAsync(propertyName, _validators[propertyName], cancellationToken).ConfigureAwait(true);
         }
 
@@ -228,11 +229,13 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         private async Task PerformValidationAsync(string propertyName,
             Func<CancellationToken, Task<List<string>>> validateAsync, CancellationToken cancellationToken)
         {
+            Interlocked.Increment(ref _runningValidations);
             IsValidating = true;
 
             try
             {
                 var errors = await validateAsync(cancellationToken).ConfigureAwait(true);
+                cancellationToken.ThrowIfCancellationRequested();
 
                 if (errors != null && errors.Any())
                 {
@@ -256,9 +259,12 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
                     {e.Message});
             }
 
-            // IsValidating is a single flag, so the first run to finish clears it even if others
-            // are still running.
-            IsValidating = false;
+            // IsValidating is cleared only when the last running validation has finished.
+            if (Interlocked.Decrement(ref _runningValidations) == 0)
+            {
+                IsValidating = false;
+            }
+
             RaiseErrorsChanged(propertyName);
         }
 
