@@ -99,19 +99,19 @@ namespace Ixdalin.AMCIPConfig.Core.Extensions
             }
 
             // inverse keeps only host bits: address AND NOT mask.
-            var subnetNumber = Mask(address, mask, inverse:true);
+            var hostNumber = Mask(address, mask, inverse:true);
             var subnetBroadcast = Mask(IPAddress.Broadcast, mask, inverse: true);
 
-            if(Compare(subnetNumber, IPAddress.Any) == 0)
+            if(Compare(hostNumber, IPAddress.Any) == 0)
             {
                 return true;
             }
 
-            return Compare(subnetNumber, subnetBroadcast) == 0; // host number is all-bits-one -> reserved
+            return Compare(hostNumber, subnetBroadcast) == 0; // host number is all-bits-one -> reserved
         }
 
         /// <summary>
-        /// A valid mask is one contiguous block of ones; the (count &amp; 1) term in BitBlockCount
+        /// A valid mask is one contiguous block of ones; the (bits &amp; 1) term in BitBlockCount
         /// counts a block ending at bit 0.
         /// </summary>
         public static bool IsValidCidrMask(this IPAddress mask) // e.g. subnet with CIDR /24 == 255.255.255.0
@@ -234,12 +234,12 @@ namespace Ixdalin.AMCIPConfig.Core.Extensions
             return (uint)((bytes[0] << 24) | ((bytes[1] << 16) | ((bytes[2] << 8) | (bytes[3]))));
         }
 
-        private static long BitBlockCount(long xx)
+        private static long BitBlockCount(long value)
         {
-            uint count = (uint)xx;
+            uint bits = (uint)value;
             // XOR with its own right shift marks each bit boundary; every interior block gives two
             // boundaries. E.g. 0xFFFFFF00: two boundaries, /2 = 1, low bit 0, one block.
-            return NumberOfBitsSet(count ^ count >> 1) / 2 + (count & 1);
+            return NumberOfBitsSet(bits ^ bits >> 1) / 2 + (bits & 1);
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace Ixdalin.AMCIPConfig.Core.Extensions
 {
     internal static class ValidatorsExtensions
     {
-        public static async Task<ValidationResult> IsValidAsync(this IEnumerable<IInputValidator> validators, ValidationContext context, object subject, CancellationToken cancellationToken = default, IErrorHandler errorHandler = null, bool continueOnCapturedThread = true)
+        public static async Task<ValidationResult> IsValidAsync(this IEnumerable<IInputValidator> validators, ValidationContext context, object subject, CancellationToken cancellationToken = default, IErrorHandler errorHandler = null, bool continueOnCapturedContext = true)
         {
             if (context == null)
             {
@@ -28,11 +28,11 @@ namespace Ixdalin.AMCIPConfig.Core.Extensions
                 // wins, not the first to finish.
                 var tasks = validatorsList.Select(x => x.IsValidAsync(context, subject, cancellationToken)).ToList();
 
-                await Task.WhenAll(tasks).ConfigureAwait(continueOnCapturedThread);
+                await Task.WhenAll(tasks).ConfigureAwait(continueOnCapturedContext);
 
                 foreach (var task in tasks)
                 {
-                    var result = await task.ConfigureAwait(continueOnCapturedThread);
+                    var result = await task.ConfigureAwait(continueOnCapturedContext);
                     if (!result.Success)
                     {
                         return result;

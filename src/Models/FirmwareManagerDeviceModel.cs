@@ -15,7 +15,7 @@ namespace Ixdalin.AMCIPConfig.Core.Models
         private string _application;
         private string _bootloader;
         private int _progress;
-        private string _upgradeState;
+        private string _upgradeStage;
         private string _hint;
 
         public string Id
@@ -58,8 +58,8 @@ namespace Ixdalin.AMCIPConfig.Core.Models
 
         public string UpgradeStage
         {
-            get => _upgradeState;
-            set => SetProperty(ref _upgradeState, value);
+            get => _upgradeStage;
+            set => SetProperty(ref _upgradeStage, value);
         }
 
         public int Progress

@@ -26,9 +26,9 @@ namespace Ixdalin.AMCIPConfig.Core.Models
         private string _serialNo;
         private string _macAddress;
 
-        public NetworkSettingsDeviceModel(IValidatorProvider validatorProvidor)
+        public NetworkSettingsDeviceModel(IValidatorProvider validatorProvider)
         {
-            _validatorProvider = validatorProvidor ?? throw new ArgumentNullException(nameof(validatorProvidor));
+            _validatorProvider = validatorProvider ?? throw new ArgumentNullException(nameof(validatorProvider));
 
             Rules.Add(new AsyncDelegateRule<NetworkSettingsDeviceModel>(nameof(Hostname), ValidateHostnameAsync));
             Rules.Add(new AsyncDelegateRule<NetworkSettingsDeviceModel>(nameof(StaticAddress), ValidateStaticAddressAsync));

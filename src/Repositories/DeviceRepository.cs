@@ -156,9 +156,9 @@ namespace Ixdalin.AMCIPConfig.Core.Repositories
             {
                 // Results follow the order of the requested ids, unknown ids are dropped, and a
                 // repeated id yields the device twice.
-                foreach (var x in devIds)
+                foreach (var deviceId in devIds)
                 {
-                    if (_repository.TryGetValue(x, out var device))
+                    if (_repository.TryGetValue(deviceId, out var device))
                     {
                         result.Add(device);
                     }
@@ -195,9 +195,9 @@ namespace Ixdalin.AMCIPConfig.Core.Repositories
                     .GroupBy(x => x.EndPoint)
                     .ToDictionary(x => x.Key, y => y.First());
 
-                foreach (var refEnd in ipEndPoints)
+                foreach (var endpoint in ipEndPoints)
                 {
-                    if (mapDevices.TryGetValue(refEnd, out var device))
+                    if (mapDevices.TryGetValue(endpoint, out var device))
                     {
                         result.Add(device);
                     }

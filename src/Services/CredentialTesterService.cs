@@ -49,12 +49,12 @@ namespace Ixdalin.AMCIPConfig.Core.Services
                 {
                     case CredentialType.DisplayKey:
             
-                        var res = DisplayKey.DeriveKey(_credential.UserCredential.FromSecureString());
+                        var result = DisplayKey.DeriveKey(_credential.UserCredential.FromSecureString());
                         // A failed derivation throws. PerformTest catches it and reports the
                         // credential as invalid instead of erroring.
-                        if (!res.Result)
+                        if (!result.Result)
                             throw new InvalidOperationException("Display key derivation failed.");
-                        return Task.FromResult((provisionKey: res.Key, useDisplayKey: false));
+                        return Task.FromResult((provisionKey: result.Key, useDisplayKey: false));
 
                 }
 

@@ -54,9 +54,9 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             var credential = await GetCredentialAsync(endPoint).ConfigureAwait(false);
             // With no credential, or a credential type other than DisplayKey, this returns (null,
             // true), meaning use the display key instead of a derived provision key.
-            if (credential?.CredentialType is AmcModels.CredentialType t)
+            if (credential?.CredentialType is AmcModels.CredentialType credentialType)
             {
-                if (AmcModels.CredentialType.DisplayKey != t)
+                if (AmcModels.CredentialType.DisplayKey != credentialType)
                 {
                     return (null, true);
                 }

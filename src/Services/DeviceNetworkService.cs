@@ -67,38 +67,38 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             _messenger.Publish(new DevicesRequiresRescanMessage(new[] {device}));
         }
 
-        private async Task ApplyNetworkSettingsAsync(Device d, NetworkSettings ns, CancellationToken cancellationToken)
+        private async Task ApplyNetworkSettingsAsync(Device device, NetworkSettings networkSettings, CancellationToken cancellationToken)
         {
             var factory = _options.Value.AmcLoggingEnabled
                 ? new NetworkConfigurationClientFactory(_amcLogger, _keyProvider)
                 : new NetworkConfigurationClientFactory(_keyProvider);
 
             var settings = new Ixdalin.Net.Amc.Communications.NetworkConfiguration.NetworkSettings(
-                ns.Hostname,
-                ns.UseDHCP,
-                ns.StaticAddress,
-                ns.Port,
-                ns.UseGateway,
-                ns.GatewayAddress,
-                ns.SubnetMask);
+                networkSettings.Hostname,
+                networkSettings.UseDHCP,
+                networkSettings.StaticAddress,
+                networkSettings.Port,
+                networkSettings.UseGateway,
+                networkSettings.GatewayAddress,
+                networkSettings.SubnetMask);
 
             EndPoint endpoint;
-            if (d.IsDTLS)
+            if (device.IsDTLS)
             {
-                if (IPAddress.Any.Equals(d.EndPoint.Address))
+                if (IPAddress.Any.Equals(device.EndPoint.Address))
                 {
                     throw new InvalidOperationException($"An AMC with IP address '{IPAddress.Any}' cannot be accessed!");
                 }
 
-                endpoint = d.EndPoint;
+                endpoint = device.EndPoint;
             }
             else
             {
                 // Without DTLS, a device with no usable IP, unset or reserved, is addressed by its
                 // MAC address so it can still be reconfigured.
-                endpoint = IPAddress.Any.Equals(d.EndPoint.Address) || d.EndPoint.Address.IsReserved()
-                    ? new MacEndPoint(d.MacAddress)
-                    : d.EndPoint;
+                endpoint = IPAddress.Any.Equals(device.EndPoint.Address) || device.EndPoint.Address.IsReserved()
+                    ? new MacEndPoint(device.MacAddress)
+                    : device.EndPoint;
             }
 
             using (var session = await factory.CreateClientSessionAsync(endpoint, cancellationToken).ConfigureAwait(false))

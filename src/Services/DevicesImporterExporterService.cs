@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Ixdalin.AMCIPConfig.Core.Repositories;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NetworkModels = Ixdalin.AMCIPConfig.Core.Models;
+using CoreModels = Ixdalin.AMCIPConfig.Core.Models;
 using Ixdalin.AMCIPConfig.Core.Extensions;
 
 namespace Ixdalin.AMCIPConfig.Core.Services
@@ -50,7 +50,7 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             // The repository is cleared only after the file was read and parsed, so a missing,
             // unreadable or malformed file leaves the list as it was. A JSON null or empty array
             // leaves it empty.
-            var devices = JsonConvert.DeserializeObject<List<NetworkModels.Device>>(text, _jsonSettings);
+            var devices = JsonConvert.DeserializeObject<List<CoreModels.Device>>(text, _jsonSettings);
             await _repository.RemoveAllAsync().ConfigureAwait(false);
             if (devices?.Count > 0)
             {
@@ -58,7 +58,7 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             }
         }
 
-        public Task ExportAsync(IEnumerable<NetworkModels.Device> devices, string file)
+        public Task ExportAsync(IEnumerable<CoreModels.Device> devices, string file)
         {
             // The list is materialised once, so the devices are enumerated a single time before
             // serialising.

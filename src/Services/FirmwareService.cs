@@ -146,12 +146,12 @@ namespace Ixdalin.AMCIPConfig.Core.Services
         {
             try
             {
-                using (var outputStream = new FileStream(file, FileMode.Open, FileAccess.Read))
+                using (var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read))
                 {
                     // The file is copied into memory so the file handle can be closed at the end
                     // of the using block while the returned stream stays readable.
                     MemoryStream memoryStream = new MemoryStream();
-                    outputStream.CopyTo(memoryStream);
+                    fileStream.CopyTo(memoryStream);
                     memoryStream.Seek(0, SeekOrigin.Begin);
 
                     var firmware = new Ixdalin.Net.Amc.Communications.FirmwareManagement.Firmware(memoryStream);

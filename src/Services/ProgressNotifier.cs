@@ -97,10 +97,10 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             string stage = value.Stage.ToString();
             // Progress arrives as a fraction and is sent as a whole percent, so 0.375 becomes 37;
             // NaN, meaning no progress is known, becomes 0.
-            int intermProgress = double.IsNaN(value.Progress) ? 0 : (int)(value.Progress * 100);
+            int progress = double.IsNaN(value.Progress) ? 0 : (int)(value.Progress * 100);
 
             var message = new FirmwareUpgradeProgressMessage(this._device, stage, (int)value.Stage - this._minStage,
-                this._numStages, intermProgress, null);
+                this._numStages, progress, null);
 
             this._messenger.Publish(message);
         }

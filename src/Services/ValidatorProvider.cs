@@ -21,15 +21,15 @@ namespace Ixdalin.AMCIPConfig.Core.Services
         public ValidatorProvider(IEnumerable<IInputValidator>? policies)
         {
             this._validators = new Dictionary<SubjectType, IReadOnlyList<IInputValidator>>();
-            var enumerable = policies?.ToSafeList() ??
+            var validatorList = policies?.ToSafeList() ??
                           throw new ArgumentNullException(nameof(policies));
-            if (enumerable.Count == 0)
+            if (validatorList.Count == 0)
             {
                 // Starting with no validators at all counts as a setup error, so it fails here and
                 // not on first use.
                 throw new ArgumentException("No validators are found", nameof(policies));
             }
-            this.FillDictionary(enumerable);
+            this.FillDictionary(validatorList);
         }
         #endregion
 
@@ -39,9 +39,9 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             // a copy is returned so callers cannot change the stored list.
             return this._validators[subjectType].ToList().AsReadOnly();
         }
-        private void FillDictionary(IEnumerable<IInputValidator> p)
+        private void FillDictionary(IEnumerable<IInputValidator> inputValidators)
         {
-            var validators = p.ToList();
+            var validators = inputValidators.ToList();
             foreach (var subjectType in (SubjectType[])Enum.GetValues(typeof(SubjectType)))
             {
                 // A validator that supports several subject types shows up in the list for each of

@@ -144,10 +144,10 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             // value is.
             string value = Port.ToString();
 
-            ValidationResult addressValidationResult = await ValidatePortAddressAsync(validationContext, value, cancellationToken).ConfigureAwait(true);
-            if (!addressValidationResult.Success)
+            ValidationResult portValidationResult = await ValidatePortAddressAsync(validationContext, value, cancellationToken).ConfigureAwait(true);
+            if (!portValidationResult.Success)
             {
-                errors.Add(addressValidationResult.ErrorMessage);
+                errors.Add(portValidationResult.ErrorMessage);
             }
 
             return errors;

@@ -48,7 +48,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             IDialogService dialogService,
             ICredentialRepository credentialRepository,
             IDeviceRepository deviceRepository,
-            IChangeCredentialService enrollCustomKeyService,
+            IChangeCredentialService changeCredentialService,
             IValidatorProvider validatorProvider,
             ICloseCommand closeCommand,
             ICommandFactory cmdFactory,
@@ -59,7 +59,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             _dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
             _credentialRepository = credentialRepository ?? throw new ArgumentNullException(nameof(credentialRepository));
             _deviceRepository = deviceRepository ?? throw new ArgumentNullException(nameof(deviceRepository));
-            _changeCredentialService = enrollCustomKeyService ?? throw new ArgumentNullException(nameof(enrollCustomKeyService));
+            _changeCredentialService = changeCredentialService ?? throw new ArgumentNullException(nameof(changeCredentialService));
             _validatorProvider = validatorProvider ?? throw new ArgumentNullException(nameof(validatorProvider));
             _context = context ?? throw new ArgumentNullException(nameof(context));
             _options = options ?? throw new ArgumentNullException(nameof(options));

@@ -116,7 +116,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
 
             this.RemoveCachedKeyCommand = cmdFactory.CreateAsyncCommand(
                 _ => this.RemoveCredentialsAsync(),
-                _ => this.MultipleDevicesSelected && this.HavingCredential);
+                _ => this.DevicesSelected && this.HavingCredential);
 
             // The save runs first and the close command second. Closing saves every device,
             // including ones not selected.
@@ -186,8 +186,8 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             {
                 // The column is shown only for a mixed list. For example, 2 legacy devices out of
                 // 5 gives true; 0 of 5 or 5 of 5 gives false.
-                var deviceCount = this.Devices.Count(x => x.LegacyCommunication);
-                return deviceCount > 0 && deviceCount < this.Devices.Count;
+                var legacyCount = this.Devices.Count(x => x.LegacyCommunication);
+                return legacyCount > 0 && legacyCount < this.Devices.Count;
             }
         }
 
@@ -236,9 +236,9 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         /// <summary>
         /// Raises properties for the collection changed event.
         /// </summary>
-        /// <param name="e">Sender</param>
+        /// <param name="sender">Sender</param>
         /// <param name="eventArgs">Event arguments</param>
-        private void OnCollectionChanged(object e, EventArgs eventArgs) => this.RaisePropertyChanged(nameof(this.OnlyLegacyDevicesShown));
+        private void OnCollectionChanged(object sender, EventArgs eventArgs) => this.RaisePropertyChanged(nameof(this.OnlyLegacyDevicesShown));
 
         /// <summary>
         /// Removes credentials
@@ -375,10 +375,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
 
         private bool SingleDeviceSelected => this.SelectedDevices.Count == 1;
 
-        /// <summary>
-        /// This is true for one or more selected devices, not only for several.
-        /// </summary>
-        private bool MultipleDevicesSelected => this.SelectedDevices.Count > 0;
+        private bool DevicesSelected => this.SelectedDevices.Count > 0;
 
         private bool OnlyLegacyDevices => this.SelectedDevices.All(x => x.LegacyCommunication);
 
@@ -395,7 +392,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         /// <summary>
         /// Gets a value indicating whether custom key could be provide
         /// </summary>
-        private bool CanCustomKeyRequested => this.MultipleDevicesSelected && this.HavingNoCredential &&
+        private bool CanCustomKeyRequested => this.DevicesSelected && this.HavingNoCredential &&
             ((this.OnlySmartSecDevices && this.SelectedDevices.All(x => x.RequiresCustomKey)) || this.OnlyLegacyDevices);
 
         /// <summary>
@@ -406,7 +403,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         /// <summary>
         /// Gets a value indicating whether fixed key could be provider.
         /// </summary>
-        private bool CanFixedKeyRequested => this.MultipleDevicesSelected && this.OnlySmartSecDevices && !this.SelectedDevices.Any(x => x.RequiresCustomKey) && this.HavingNoCredential;
+        private bool CanFixedKeyRequested => this.DevicesSelected && this.OnlySmartSecDevices && !this.SelectedDevices.Any(x => x.RequiresCustomKey) && this.HavingNoCredential;
 
         #endregion
     }

@@ -19,7 +19,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
     /// </summary>
     internal sealed class OptionsViewModel : ViewModel, IOptionsViewModel
     {
-        private readonly IAppOptionRepository _optionsRepositry;
+        private readonly IAppOptionRepository _optionsRepository;
         private readonly AppOptions _appOptions;
         private readonly IMapper _mapper;
         private bool _isBusy;
@@ -29,7 +29,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             IDialogService dialogService,
             ICloseCommand closeCommand,
             ICommandFactory cmdFactory,
-            IAppOptionRepository optionsRepositry)
+            IAppOptionRepository optionsRepository)
         {
 
             if (closeCommand == null)
@@ -44,11 +44,11 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
 
             _mapper = mapper ?? throw new ArgumentNullException(nameof(mapper));
             _dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
-            _optionsRepositry = optionsRepositry ?? throw new ArgumentNullException(nameof(optionsRepositry));
+            _optionsRepository = optionsRepository ?? throw new ArgumentNullException(nameof(optionsRepository));
 
             // The loaded options object is kept and later updated in place, so fields this dialog
             // does not edit keep their stored values.
-            _appOptions = _optionsRepositry.Get();
+            _appOptions = _optionsRepository.Get();
             Options = _mapper.Map<AppOptionsModel>(_appOptions);
 
             SaveCommand = cmdFactory.CreateCompositeCommand(
@@ -59,7 +59,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             CloseCommand = closeCommand;
 
             OpenLogFolder = cmdFactory.CreateAsyncCommand(_ => OpenLogFolderAsync());
-            _optionsRepositry = optionsRepositry;
+            _optionsRepository = optionsRepository;
         }
 
         public AppOptionsModel Options { get; set; }
@@ -96,7 +96,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             {
                 _appOptions.DiscoveryTimeout = int.Parse(Options.DiscoveryTimeout);
                 _appOptions.AmcLoggingEnabled = Options.AmcLoggingEnabled;
-                await _optionsRepositry.UpdateAsync(_appOptions).ConfigureAwait(false);
+                await _optionsRepository.UpdateAsync(_appOptions).ConfigureAwait(false);
             }
         }
 

@@ -213,7 +213,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         /// Every property change, including IsValidating and IsValid, triggers validation for that
         /// name and re-queries command availability; names without a validator return at once.
         /// </summary>
-        private void OnPropertyChanged(object o, PropertyChangedEventArgs eventArgs)
+        private void OnPropertyChanged(object sender, PropertyChangedEventArgs eventArgs)
         {
             // Handle async validation
             ValidateAsync(eventArgs.PropertyName).FireAndForgetSafeAsync();

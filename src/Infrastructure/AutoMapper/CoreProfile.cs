@@ -95,18 +95,18 @@ namespace Ixdalin.AMCIPConfig.Core.Infrastructure.AutoMapper
             // The validator provider arrives in the tuple because the screen model needs it at
             // construction time, before any fields are set.
             CreateMap<(IValidatorProvider, Models.Device), NetworkSettingsDeviceModel>()
-                .ConstructUsing((tuple, d) => new NetworkSettingsDeviceModel(tuple.Item1)
+                .ConstructUsing((tuple, ctx) => new NetworkSettingsDeviceModel(tuple.Item1)
                 {
                     Hostname = tuple.Item2.NetworkSettings.Hostname,
                     SerialNo = tuple.Item2.SerialNo,
                     // ReSharper disable once PossibleNullReferenceException
-                    MacAddress = d.Mapper.Map<string>(tuple.Item2.MacAddress),
+                    MacAddress = ctx.Mapper.Map<string>(tuple.Item2.MacAddress),
                     Port = tuple.Item2.NetworkSettings.Port.ToString(),
                     UseDHCP = tuple.Item2.NetworkSettings.UseDHCP,
-                    StaticAddress = d.Mapper.Map<string>(tuple.Item2.NetworkSettings.StaticAddress),
+                    StaticAddress = ctx.Mapper.Map<string>(tuple.Item2.NetworkSettings.StaticAddress),
                     UseGateway = tuple.Item2.NetworkSettings.UseGateway,
-                    SubnetMask = d.Mapper.Map<string>(tuple.Item2.NetworkSettings.SubnetMask),
-                    GatewayAddress = d.Mapper.Map<string>(tuple.Item2.NetworkSettings.GatewayAddress),
+                    SubnetMask = ctx.Mapper.Map<string>(tuple.Item2.NetworkSettings.SubnetMask),
+                    GatewayAddress = ctx.Mapper.Map<string>(tuple.Item2.NetworkSettings.GatewayAddress),
                 })
                 .ForAllOtherMembers(opt => opt.Ignore());
             
@@ -151,18 +151,18 @@ namespace Ixdalin.AMCIPConfig.Core.Infrastructure.AutoMapper
             CreateMap<ViewModelContext, Contracts.PluginViewModelContext>();
         }
 
-        private static Models.FirmwareVersion CreateFirmwareVersion(AmcFirmwareVersion d)
+        private static Models.FirmwareVersion CreateFirmwareVersion(AmcFirmwareVersion version)
         {
             // Either part may be missing; its version then becomes null instead of throwing.
-            return new Models.FirmwareVersion(d.BootloaderVersion?.DisplayVersion,
-                                                d.ApplicationVersion?.DisplayVersion);
+            return new Models.FirmwareVersion(version.BootloaderVersion?.DisplayVersion,
+                                                version.ApplicationVersion?.DisplayVersion);
         }
         
-        private static Models.FirmwareVersion CreateFirmwareVersion(Ixdalin.Net.Amc.Communications.FirmwareManagement.FirmwareVersion d)
+        private static Models.FirmwareVersion CreateFirmwareVersion(Ixdalin.Net.Amc.Communications.FirmwareManagement.FirmwareVersion version)
         {
             // Versions whose raw text begins with "00." are taken as bootloader versions and fill
             // only the first slot; any other version fills only the second (application) slot.
-            return d.Version.StartsWith("00.") ? new Models.FirmwareVersion(d.DisplayVersion, null) : new Models.FirmwareVersion(null, d.DisplayVersion);
+            return version.Version.StartsWith("00.") ? new Models.FirmwareVersion(version.DisplayVersion, null) : new Models.FirmwareVersion(null, version.DisplayVersion);
         }
 
         private static DeviceCapabilities MapCapabilities(AmcCapabilities capabilities)

@@ -22,21 +22,21 @@ namespace Ixdalin.AMCIPConfig.Core.Validators.InputValidators
 
             // Null and non-string subjects are handled before parsing, so ValidateMask only ever
             // sees a non-null string.
-            ValidationResult isValid;
+            ValidationResult result;
             switch (subject)
             {
                 case null:
-                    isValid = ValidationResult.Error(Resources.Validation_ErrorMsg_Mask_EmptyString);
+                    result = ValidationResult.Error(Resources.Validation_ErrorMsg_Mask_EmptyString);
                     break;
 
                 case string mask:
-                    isValid = ValidateMask(mask);
+                    result = ValidateMask(mask);
                     break;
                 default:
                     throw new NotSupportedException("This policy just supports int and string values!");
             }
 
-            return Task.FromResult(isValid);
+            return Task.FromResult(result);
         }
 
         /// <inheritdoc/>

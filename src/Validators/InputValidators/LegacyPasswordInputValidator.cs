@@ -41,27 +41,27 @@ namespace Ixdalin.AMCIPConfig.Core.Validators.InputValidators
                 throw new ArgumentException($"A {nameof(DeviceValidationContext)} is mandatory", nameof(context));
             }
 
-            ValidationResult isValid;
+            ValidationResult result;
             switch (subject)
             {
                 case null:
-                    isValid = ValidationResult.Error(Resources.Validation_ErrorMsg_Legacy_EmptyString);
+                    result = ValidationResult.Error(Resources.Validation_ErrorMsg_Legacy_EmptyString);
                     break;
 
                 case string password:
-                    isValid = Match(context, password, deviceValidationContext.IsNewCredential);
+                    result = Match(context, password, deviceValidationContext.IsNewCredential);
                     break;
 
                 case SecureString securePassword:
                     // A SecureString is turned into a plain string so both input forms go through
                     // the same rules.
-                    isValid = Match(context, securePassword.FromSecureString(), deviceValidationContext.IsNewCredential);
+                    result = Match(context, securePassword.FromSecureString(), deviceValidationContext.IsNewCredential);
                     break;
                 default:
                     throw new NotSupportedException("This policy just supports String and SecureStrings!");
             }
 
-            return Task.FromResult(isValid);
+            return Task.FromResult(result);
         }
 
         /// <inheritdoc/>

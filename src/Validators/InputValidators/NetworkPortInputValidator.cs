@@ -20,27 +20,27 @@ namespace Ixdalin.AMCIPConfig.Core.Validators.InputValidators
             if (context == null)
                 throw new ArgumentNullException(nameof(context));
             
-            ValidationResult isValid;
+            ValidationResult result;
             switch (subject)
             {
                 case null:
-                    isValid = ValidationResult.Error(Resources.Validation_ErrorMsg_Port_EmptyString);
+                    result = ValidationResult.Error(Resources.Validation_ErrorMsg_Port_EmptyString);
                     break;
 
                 case int num:
                     // An int is turned into a string so it takes the same path as typed text.
-                    isValid = ValidatePort(num.ToString());
+                    result = ValidatePort(num.ToString());
                     break;
                 
                 case string numStr:
-                    isValid = ValidatePort(numStr);
+                    result = ValidatePort(numStr);
                     break;
                 
                 default:
                     throw new NotSupportedException("This policy just supports int and string values!");
             }
 
-            return Task.FromResult(isValid);
+            return Task.FromResult(result);
         }
 
         /// <inheritdoc/>
