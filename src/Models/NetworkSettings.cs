@@ -1,14 +1,15 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Net;
+using Ixdalin.AMCIPConfig.Core.Validators.InputValidators;
 
 namespace Ixdalin.AMCIPConfig.Core.Models
 {
     public sealed class NetworkSettings : IEquatable<NetworkSettings>
     {
         public NetworkSettings(
-            [MaxLength(14)] string hostname,
-            [Range(1, 65535)] int port,
+            [MaxLength(HostnameInputValidator.MaxLength)] string hostname,
+            [Range(1, IPEndPoint.MaxPort)] int port,
             bool useDHCP = true, IPAddress staticAddress = null,
             bool useGateway = false, IPAddress subnetMask = null, IPAddress gatewayAddress = null
             )
@@ -17,9 +18,9 @@ namespace Ixdalin.AMCIPConfig.Core.Models
             // parameters are not enforced at runtime, only these checks are.
             if (string.IsNullOrEmpty(hostname))
                 throw new ArgumentNullException(nameof(hostname));
-            if (port < 1 || port > 65535)
+            if (port < 1 || port > IPEndPoint.MaxPort)
                 throw new ArgumentOutOfRangeException(nameof(port));
-            if (hostname.Length > 14)
+            if (hostname.Length > HostnameInputValidator.MaxLength)
                 throw new ArgumentException("Name exceeds max. length of 14 chars", nameof(hostname));
 
             Hostname = hostname;

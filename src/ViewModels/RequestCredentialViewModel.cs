@@ -6,6 +6,7 @@ using Ixdalin.AMCIPConfig.Core.Models;
 using Ixdalin.AMCIPConfig.Core.Properties;
 using Ixdalin.AMCIPConfig.Core.Services;
 using Ixdalin.AMCIPConfig.Core.Validators;
+using Ixdalin.AMCIPConfig.Core.Validators.InputValidators;
 
 using System;
 using System.Collections.Generic;
@@ -139,10 +140,10 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
         {
             if (context.Devices.All(x => x.Capabilities.HasFlag(DeviceCapabilities.DTLS)))
             {
-                return 8192;
+                return CustomKeyInputValidator.MaxLength;
             }
 
-            return 8;
+            return LegacyPasswordInputValidator.MaxLength;
         }
 
         private async Task<List<string>> ValidateCredentialAsync(

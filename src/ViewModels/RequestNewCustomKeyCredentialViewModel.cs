@@ -12,6 +12,7 @@ using Ixdalin.AMCIPConfig.Core.Models;
 using Ixdalin.AMCIPConfig.Core.Properties;
 using Ixdalin.AMCIPConfig.Core.Services;
 using Ixdalin.AMCIPConfig.Core.Validators;
+using Ixdalin.AMCIPConfig.Core.Validators.InputValidators;
 using Ixdalin.Security.SmartSec.KeyHandling;
 
 namespace Ixdalin.AMCIPConfig.Core.ViewModels
@@ -51,9 +52,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
                 cancellationToken => ValidateCredentialBAsync(validationContext, inputValidators,
                     cancellationToken));
 
-            // Matches CustomKeyInputValidator.MaxLength, so the view limit and the validator limit
-            // agree at 8192.
-            MaxLength = 8192;
+            MaxLength = CustomKeyInputValidator.MaxLength;
             CloseCommand = closeCommand ?? throw new ArgumentNullException(nameof(closeCommand));
             // OK stores the key and then closes; it is enabled only when both entries are
             // non-empty, equal and validation has settled with no errors.

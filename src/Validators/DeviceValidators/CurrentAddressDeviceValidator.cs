@@ -24,7 +24,7 @@ namespace Ixdalin.AMCIPConfig.Core.Validators.DeviceValidators
         public CurrentAddressDeviceValidator()
         {
             _dict = new Dictionary<IPAddress, HashSet<Device>>();
-            _default = new IPAddress(0);
+            _default = IPAddress.Any;
         }
 
         /// <inheritdoc/>
