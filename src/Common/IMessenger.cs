@@ -38,7 +38,6 @@ namespace Ixdalin.AMCIPConfig.Core.Common
         /// <returns>
         /// <see langword="true"/> if the subscriber was unregistered; otherwise, <see langword="false"/>.
         /// </returns>
-        /// <remarks>This method is provided for unit testing only and may be changed or removed in the future release.</remarks>
         bool UnregisterAll(object subscriber);
 
         /// <summary>

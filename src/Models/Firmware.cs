@@ -14,8 +14,8 @@ namespace Ixdalin.AMCIPConfig.Core.Models
                 throw new ArgumentNullException(nameof(file));
 
             _firmwareVersion = version ?? throw new ArgumentNullException(nameof(version));
-            // The path is upper-cased, so File and FileName always differ in case from the
-            // caller's path.
+            // The path is upper-cased, so File and FileName are upper case whatever case the
+            // caller's path has.
             File = file.ToUpper();
             Stream = stream ?? throw new ArgumentNullException(nameof(stream));
 

@@ -12,14 +12,14 @@ namespace Ixdalin.AMCIPConfig.Core.Repositories
         /// <summary>
         /// Gets <see cref="Credential"/> from <see cref="ICredentialRepository"/> by deviceId.
         /// </summary>
-        /// <param name="deviceId">Id of a device for which credential is added or removed.</param>
+        /// <param name="deviceId">Id of a device whose credential is returned.</param>
         /// <returns>A <see cref="Task"/> resulting in <see cref="Credential"/>.</returns>
         Task<Credential> GetCredentialAsync(string deviceId);
 
         /// <summary>
         /// Adds <see cref="Credential"/> to <see cref="ICredentialRepository"/> by deviceId.
         /// </summary>
-        /// <param name="deviceId">Id of a device for which credential is removed.</param>
+        /// <param name="deviceId">Id of a device for which credential is added.</param>
         /// <param name="credential">Credential to add. If null is passed, then it must call removeCredentialAsync.</param>
         Task AddCredentialAsync(string deviceId, Credential credential);
 

@@ -117,7 +117,7 @@ namespace Ixdalin.AMCIPConfig.Core.Services
             {
                 return MasterKey.Derive(newCredential.UserCredential);
             }
-            // Legacy devices just use the bytes of the name
+            // Legacy devices just use the UTF-8 bytes of the entered credential
             return System.Text.Encoding.UTF8.GetBytes(newCredential.UserCredential.FromSecureString());
         }
     }

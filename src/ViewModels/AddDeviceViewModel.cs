@@ -72,7 +72,7 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
             OkCommand = cmdFactory.CreateAsyncCommand(o => DiscoverDeviceAsync(o, CancellationToken.None), _ => IsValid && !IsValidating && !string.IsNullOrEmpty(Address));
 
             CloseCommand = closeCommand;
-            // Default port shown when the dialog opens; the user can change it before validation.
+            // Default port shown when the dialog opens; setting it validates it at once.
             Port = 10_001;
         }
 

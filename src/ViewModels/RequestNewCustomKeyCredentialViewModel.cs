@@ -74,8 +74,8 @@ namespace Ixdalin.AMCIPConfig.Core.ViewModels
                 }
             };
 
-            // Setting these raises PropertyChanged, which starts a first validation pass and a
-            // strength estimate, so the subscriptions above must already exist.
+            // The fields already hold null, so these raise no PropertyChanged; the first validation
+            // pass and strength estimate start with the first entry.
             CredentialA = null;
             CredentialB = null;
             EnteredCredential = null;
